@@ -12,8 +12,11 @@ namespace Il2CppInterop.Runtime.InteropTypes
     public class Il2CppObjectBase
     {
         private static long _next = 0x1000;
-        private readonly IntPtr _ptr = new IntPtr(Interlocked.Add(ref _next, 16));
+        private IntPtr _ptr = NextPointer();
+        private static IntPtr NextPointer() { return new IntPtr(Interlocked.Add(ref _next, 16)); }
         public IntPtr Pointer { get { return _ptr; } }
+        /// <summary>A copied object (MemberwiseClone) is a new native object: it takes a pointer of its own.</summary>
+        protected void RenewPointer() { _ptr = NextPointer(); }
         public T TryCast<T>() where T : Il2CppObjectBase { return this as T; }
         public T Cast<T>() where T : Il2CppObjectBase { return (T)this; }
     }
