@@ -14,7 +14,6 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppFishNet.Object;
 
 using MelonLoader;
-using S1API.Products;
 using UnityEngine;
 using ZenroLix;
 namespace DordeTia

@@ -58,7 +58,7 @@ namespace DordeTia
                 try
                 {
                     Map map = Object.FindObjectOfType<Map>();
-                    Il2CppReferenceArray<DeliveryLocation> locs = map?.GetRegionData(region)?.RegionDeliveryLocations;
+                    Il2CppReferenceArray<DeliveryLocation> locs = map?.GetRegionData((EMapRegion)(int)region)?.RegionDeliveryLocations;
                     for (int i = 0; locs != null && i < locs.Length; i++)
                     {
                         DeliveryLocation d = locs[i];

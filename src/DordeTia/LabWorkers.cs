@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using MelonLoader;
 using UnityEngine;
-using S1API.Products;
-using S1API.Storage;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Employees;
@@ -16,7 +13,6 @@ using Il2CppScheduleOne.Storage;
 using Il2CppSystem.Collections.Generic;
 using ElleFen;
 using ZenroLix;
-using ZenroLix.Core;
 
 namespace DordeTia
 {
@@ -925,6 +921,16 @@ namespace DordeTia
             // The key is saved, but no shelf in range has it now.
             string where = s != null ? s.Name + " (" + s.Dist.ToString("0") + " m)" : "a shelf that's gone";
             return (output ? "Goes to: " : "Supplies from: ") + where;
+        }
+
+        // What keeps the worker from the station (null when nothing does). The dev shift button counts as on shift.
+        static string Issue(Employee emp, Property prop, string who)
+        {
+            if (emp == null) return who + " isn't one of your staff any more. Pick another worker.";
+            string id = Id(emp);
+            if (!Staff(prop).Exists(e => Id(e) == id)) return who + " works at another of your places, not this one.";
+            bool on = DevOnShift; try { on = on || emp.OnShift; } catch { }
+            return on ? null : who + " is off shift. The station waits until they're back.";
         }
     }
 }
