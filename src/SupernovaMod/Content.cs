@@ -9,6 +9,7 @@ namespace SupernovaMod
     {
         private static Color C(float r, float g, float b) { return new Color(r, g, b); }
         private static Vector3 V(float x, float y, float z) { return new Vector3(x, y, z); }
+        private static S1API.Properties.PropertyBase[] P(params string[] names) { return System.Array.ConvertAll(names, n => new S1API.Properties.PropertyBase(n)); }
         private static InputSpec In(string item, int qty) { return new InputSpec { Item = item, Qty = qty }; }
         private static InputSpec Of(string product, int qty) { return new InputSpec { Product = product, Qty = qty }; }
 
@@ -36,16 +37,16 @@ namespace SupernovaMod
                 Customers = new[]
                 {
                     Customer("nv_margot", "Margot", "Sinclair", 0.9f, C(0.93f, 0.8f, 0.7f), C(0.7f, 0.55f, 0.3f), C(0.75f, 0.1f, 0.25f),
-                        900f, 2400f, 1, 3, S1API.GameTime.Day.Friday, 2000, S1API.Economy.CustomerStandard.VeryHigh, 0.8f,
+                        900f, 2400f, 1, 3, S1API.GameTime.Day.Friday, 2000, S1API.Economy.CustomerStandard.VeryHigh, 0.8f, P("Glowing"),
                         "Margot Sinclair. Vesper says you make something that glows. I host, darling, and my guests expect to see stars."),
                     Customer("nv_quentin", "Quentin", "Ashby", 0.1f, C(0.9f, 0.78f, 0.68f), C(0.55f, 0.55f, 0.55f), C(0.3f, 0.2f, 0.15f),
-                        500f, 1400f, 1, 2, S1API.GameTime.Day.Sunday, 1900, S1API.Economy.CustomerStandard.High, 0.6f,
+                        500f, 1400f, 1, 2, S1API.GameTime.Day.Sunday, 1900, S1API.Economy.CustomerStandard.High, 0.6f, P("Calming"),
                         "Quentin Ashby. I'm told you can do a slow, warm evening. I pay well for the quiet ones."),
                     Customer("nv_damon", "Damon", "Kerr", 0.05f, C(0.62f, 0.45f, 0.34f), C(0.1f, 0.08f, 0.06f), C(0.1f, 0.35f, 0.6f),
-                        300f, 1100f, 2, 5, S1API.GameTime.Day.Tuesday, 2300, S1API.Economy.CustomerStandard.Moderate, 0.9f,
+                        300f, 1100f, 2, 5, S1API.GameTime.Day.Tuesday, 2300, S1API.Economy.CustomerStandard.Moderate, 0.9f, P("Energizing"),
                         "Damon. Kerr. Got your number from Vesper. I need to stay up. Whatever hums, I'm buying."),
                     Customer("nv_ines", "Ines", "Okoro", 0.85f, C(0.4f, 0.27f, 0.2f), C(0.05f, 0.04f, 0.04f), C(0.2f, 0.18f, 0.2f),
-                        1500f, 4000f, 1, 1, S1API.GameTime.Day.Saturday, 2130, S1API.Economy.CustomerStandard.VeryHigh, 0.7f,
+                        1500f, 4000f, 1, 1, S1API.GameTime.Day.Saturday, 2130, S1API.Economy.CustomerStandard.VeryHigh, 0.7f, P("Weightless"),
                         "This is Ines Okoro. I collect what nobody else can get. Show me something rare."),
                 },
                 Items = new[]
@@ -61,10 +62,10 @@ namespace SupernovaMod
                 Products = new[]
                 {
                     Product("red-giant", "Red Giant", "Slow, warm and heavy. A star near the end of its life, and what a supernova is made from.",
-                        48f, 0.2f, C(1f, 0.4f, 0.16f), true),
-                    Product("supernova", "Supernova", "A whole star going off at once. It glows in the bag.", 95f, 0.35f, C(1f, 0.82f, 0.45f), false),
-                    Product("pulsar", "Pulsar", "Spins and hums. Keeps you up for days.", 120f, 0.45f, C(0.35f, 0.75f, 1f), false),
-                    Product("black-hole", "Black Hole", "Everything falls in. Nothing in this town is worth more.", 260f, 0.6f, C(0.12f, 0.05f, 0.2f), false),
+                        48f, 0.2f, C(1f, 0.4f, 0.16f), true, P("Calming", "Sedating")),
+                    Product("supernova", "Supernova", "A whole star going off at once. It glows in the bag.", 95f, 0.35f, C(1f, 0.82f, 0.45f), false, P("Euphoric", "Glowing")),
+                    Product("pulsar", "Pulsar", "Spins and hums. Keeps you up for days.", 120f, 0.45f, C(0.35f, 0.75f, 1f), false, P("Energizing", "Focused")),
+                    Product("black-hole", "Black Hole", "Everything falls in. Nothing in this town is worth more.", 260f, 0.6f, C(0.12f, 0.05f, 0.2f), false, P("Weightless", "Euphoric")),
                 },
                 Pack = new PackSpec { Id = "nv_capsule", Name = "Star Capsule", Template = "jar", Price = 12f, Model = "SN_Capsule.glb",
                     Description = "A sealed glass capsule that keeps the glow in.", Tint = C(0.58f, 0.45f, 1f) },
@@ -106,18 +107,19 @@ namespace SupernovaMod
             };
         }
 
-        private static ProductSpec Product(string key, string name, string text, float price, float addictive, Color tint, bool cookedWith)
+        private static ProductSpec Product(string key, string name, string text, float price, float addictive, Color tint, bool cookedWith,
+            S1API.Properties.PropertyBase[] properties)
         {
             return new ProductSpec
             {
-                Key = key, Name = name, Description = text, Price = price, Addictiveness = addictive, Base = cookedWith, UnlistOnce = cookedWith,
+                Key = key, Name = name, Description = text, Price = price, Addictiveness = addictive, Base = cookedWith, UnlistOnce = cookedWith, Properties = properties,
                 Model = "SN_Star.glb", Tint = tint, Scale = 1f, BagScale = 0.8f, Euler = V(0f, 30f, 0f), IconEuler = V(20f, 30f, 0f),
             };
         }
 
         private static PersonSpec Customer(string id, string first, string last, float gender, Color skin, Color hair, Color top,
             float minSpend, float maxSpend, int minOrders, int maxOrders, S1API.GameTime.Day day, int time,
-            S1API.Economy.CustomerStandard standards, float affinity, string hello)
+            S1API.Economy.CustomerStandard standards, float affinity, S1API.Properties.PropertyBase[] likes, string hello)
         {
             return new PersonSpec
             {
@@ -126,7 +128,7 @@ namespace SupernovaMod
                 Top = "Avatar/Top/Shirt", TopCol = top, Bottom = "Avatar/Bottom/Trousers", BottomCol = C(0.12f, 0.12f, 0.14f),
                 Shoes = "Avatar/Shoes/Smart", ShoeCol = C(0.06f, 0.05f, 0.05f),
                 MinSpend = minSpend, MaxSpend = maxSpend, MinOrders = minOrders, MaxOrders = maxOrders, OrderDay = day, OrderTime = time,
-                Standards = standards, Affinity = affinity, Hello = hello,
+                Standards = standards, Affinity = affinity, Likes = likes, Hello = hello,
             };
         }
     }
