@@ -252,13 +252,12 @@ namespace S1API.Products
     /// <summary>How a product looks loose (on a shelf) and how its icon is drawn.</summary>
     public sealed class ProductPresentationProfile
     {
-        public Func<GameObject> LooseVisual { get; internal set; }
-        public ProductPresentationTransform LooseTransform { get; internal set; }
-        public bool ConvexMeshColliders { get; internal set; }
-        public int IconSize { get; internal set; }
-        public bool IconFromLooseVisual { get; internal set; }
-        public float IconLightCompensation { get; internal set; } = 1f;
-        public ProductPresentationTransform? IconTransform { get; internal set; }
+        internal Func<GameObject> LooseVisual;
+        internal ProductPresentationTransform LooseTransform;
+        internal ProductPresentationTransform? IconTransform;
+        internal bool ConvexMeshColliders, IconFromLooseVisual;
+        internal int IconSize;
+        internal float IconLightCompensation = 1f;
     }
 
     public sealed class ProductPresentationProfileBuilder
@@ -303,8 +302,8 @@ namespace S1API.Products
     /// <summary>What a packaging shows of a product inside it: the content visual and where each copy sits.</summary>
     public sealed class ProductPackagingContentProfile
     {
-        public Func<GameObject> Content { get; internal set; }
-        public List<ProductPresentationTransform> Placements { get; } = new List<ProductPresentationTransform>();
+        internal Func<GameObject> Content;
+        internal readonly List<ProductPresentationTransform> Placements = new List<ProductPresentationTransform>();
     }
 
     public sealed class ProductPackagingContentProfileBuilder
