@@ -24,6 +24,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool Consume(string productID)
         {
             var inv = PlayerSingleton<PlayerInventory>.Instance;
+            if (Registry.GetItem<ProductDefinition>(productID) == null) return false;
             if (!(inv?.TakeOne(productID) is ProductItemInstance one)) return false;
             ConsumeProduct(one);
             return true;

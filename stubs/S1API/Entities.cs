@@ -125,6 +125,8 @@ namespace S1API.Entities
             S1NPC.LastName = b.Last ?? "";
             if (b.Region.HasValue) S1NPC.Region = (Il2CppScheduleOne.Map.EMapRegion)(int)b.Region.Value;
             S1NPC.RelationData.Unlocked = b.Relation.Unlocked;
+            // Its card in the phone's contacts, as the game keeps one for each character.
+            new GameObject(S1NPC.ID + "_Contact").AddComponent<Il2CppScheduleOne.UI.Relations.RelationCircle>().AssignedNPC = S1NPC;
             Appearance = new NPCAppearance(this, b.Avatar);
             Schedule = new NPCSchedule(this, b.Plan);
             Relationship = new NPCRelationship(this);
