@@ -34,8 +34,6 @@ namespace SupernovaMod
             Glow.Update();
             Moments.Update();
             Clients.Update();
-            // Turned off while it runs, the effect ends at once.
-            if (!StarstruckPref.Value && Starstruck.Active) Starstruck.End();
             Starstruck.Update();
         }
 
