@@ -49,15 +49,16 @@ namespace Example
             Mod.OnSceneWasLoaded(index, scene);
         }
 
-        /// <summary>Saves, leaves to the menu and loads the same save again. The stand-ins keep no save of the game's
-        /// own, so the world (S1API's characters too) stays as it was, as the game would restore it; the mod
-        /// writes and reads its own file.</summary>
+        /// <summary>Saves, leaves to the menu and loads the same save again: the main scene loads anew (S1API makes
+        /// its characters again) and gets back who the player knows; the mod writes and reads its own file.</summary>
         public void Reload()
         {
             SaveManager.Instance.Save();
             LoadManager.Instance.ExitToMenu();
             Frame();
             LoadManager.Instance.StartGame(SaveFolder);
+            SceneLoaded(1, "Main");
+            LoadManager.Instance.RestoreNPCs();
             Frame();
         }
 

@@ -61,7 +61,7 @@ namespace SupernovaMod.Tests
             ElleFen.FortifyApi.SetData("Stash", null);
             for (int load = 0; load < 2; load++)
             {
-                L.Reopen();
+                L.Run("load");
                 L.G.Frames(60 * 15);
                 var said = L.Game(LabNpcs.SupplierNpc).MSGConversation.Messages;
                 Assert.Equal(1 - load, said.Count(m => m.StartsWith("It's Vesper.")));
@@ -122,7 +122,7 @@ namespace SupernovaMod.Tests
             Assert.Contains("Red Giant aren't listed for sale any more", L.Run("frames 660"));
             Assert.DoesNotContain(ProductManager.ListedProducts, p => p.ID == red.Id);
             ProductManager.Instance.SetProductListed(red.Id, true);
-            L.Reopen();
+            L.Run("load");
             L.G.Frames(660);
             Assert.Contains(ProductManager.ListedProducts, p => p.ID == red.Id);
             ProductManager.Instance.SetProductListed(red.Id, false);
@@ -177,7 +177,7 @@ namespace SupernovaMod.Tests
             Assert.Contains("Gravity Well: idle", L.Screen());
             Assert.Equal(1, LabStations.Load(st, 0, 1));
             string text = st.P.Text;
-            L.Reopen();
+            L.Run("load");
             var back = Assert.Single(LabStations.All);
             Assert.Equal(text, back.P.Text);
             Assert.Contains("Gravity Well: collapsing Pulsar (1 batch)", L.Screen());

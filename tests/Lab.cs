@@ -73,15 +73,6 @@ namespace SupernovaMod.Tests
 
         /// <summary>The game's NPC behind an S1API character.</summary>
         public NPC Game(S1API.Entities.NPC n) => n.gameObject.GetComponent<NPC>();
-
-        /// <summary>Saves, leaves and loads the save again, the main scene loading as in the game (S1API makes the
-        /// characters afresh).</summary>
-        public void Reopen()
-        {
-            G.Reload();
-            G.SceneLoaded(1, "Main");
-            G.Frame();
-        }
     }
 
     [Collection("game")]

@@ -293,11 +293,11 @@ namespace SupernovaMod.Tests
             try
             {
                 L.Run("set PriceMultiplier " + mult);
-                L.Reopen();
+                L.Run("load");
                 var sup = L.Game(LabNpcs.SupplierNpc).GetComponent<Supplier>();
                 Assert.Equal((min, max), (sup.MinOrderLimit, sup.MaxOrderLimit));
             }
-            finally { L.Run("set PriceMultiplier 1"); L.Reopen(); }
+            finally { L.Run("set PriceMultiplier 1"); L.Run("load"); }
         }
     }
 }

@@ -101,19 +101,33 @@ namespace Il2CppScheduleOne.Persistence
         /// <summary>Raised at the start of loading a save, before the folder and the loaded flag change.</summary>
         public static event Action onPreLoad;
 
+        /// <summary>The characters the loaded save says the player knows.</summary>
+        public readonly System.Collections.Generic.HashSet<string> SavedUnlocked = new System.Collections.Generic.HashSet<string>();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartGame(string folder)
         {
             onPreLoad?.Invoke();
             LoadedGameFolderPath = folder ?? "";
             IsGameLoaded = true;
+            SavedUnlocked.Clear();
+            string file = Path.Combine(LoadedGameFolderPath, "Game.txt");
+            if (File.Exists(file))
+                foreach (string l in File.ReadAllLines(file)) if (l.StartsWith("npc ")) SavedUnlocked.Add(l.Substring(4));
+        }
+
+        /// <summary>Once the main scene is in, its characters get back what the save knows of them.</summary>
+        public void RestoreNPCs()
+        {
+            foreach (var n in UnityEngine.Object.FindObjectsOfType<NPCs.NPC>())
+                if (n.ID != null && SavedUnlocked.Contains(n.ID)) n.RelationData.Unlocked = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ExitToMenu() { IsGameLoaded = false; }
     }
 
-    /// <summary>Writes the game's own data (here: what the pockets hold) into the current save's folder.</summary>
+    /// <summary>Writes the game's own data (here: what the pockets hold and who the player knows) into the current save's folder.</summary>
     public class SaveManager : PersistentSingleton<SaveManager>
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -127,6 +141,8 @@ namespace Il2CppScheduleOne.Persistence
             if (inv != null)
                 foreach (ItemSlot s in inv.GetAllInventorySlots())
                     if (s.ItemInstance != null) lines.Add(s.ItemInstance.ID + " " + s.Quantity);
+            foreach (var n in UnityEngine.Object.FindObjectsOfType<NPCs.NPC>())
+                if (n.RelationData != null && n.RelationData.Unlocked) lines.Add("npc " + n.ID);
             File.WriteAllLines(Path.Combine(dir, "Game.txt"), lines);
         }
     }
