@@ -1,6 +1,5 @@
 // Stands in for the game's own core types (the game is a host program, not rebuilt here): the item registry,
-// the singleton bases, save and load, the typing flag, FishNet's network role, and the namespaces the mod
-// imports that hold nothing it calls (one placeholder type each).
+// the singleton bases, save and load, the typing flag, FishNet's network role and the legal status.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -160,17 +159,7 @@ namespace Il2CppFishNet
 namespace Il2CppFishNet.Object
 {
     public class NetworkBehaviour : UnityEngine.MonoBehaviour { }
-    public class NetworkObject : UnityEngine.MonoBehaviour { }
 }
 
 // An item's legal status (a product definition carries one).
 namespace Il2CppScheduleOne.Core.Items.Framework { public enum ELegalStatus { Legal, ControlledSubstance } }
-
-// Imported by the mod, nothing called: one placeholder each.
-namespace Il2CppScheduleOne.Management { public class ManagementPlaceholder { } }
-namespace Il2CppScheduleOne.NPCs.Behaviour { public class BehaviourPlaceholder { } }
-namespace Il2CppScheduleOne.NPCs.CharacterClasses { public class CharacterClassPlaceholder { } }
-namespace Il2CppScheduleOne.GameTime { public class GameTimePlaceholder { } }
-namespace Il2CppScheduleOne.VoiceOver { public class VoiceOverPlaceholder { } }
-namespace Il2CppScheduleOne.Dialogue { public class DialoguePlaceholder { } }
-namespace Il2CppScheduleOne.Money { public class MoneyPlaceholder { } }

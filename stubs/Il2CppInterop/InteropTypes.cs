@@ -53,12 +53,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     }
 }
 
-namespace Il2CppInterop.Runtime.Attributes
-{
-    [AttributeUsage(AttributeTargets.All)]
-    public sealed class HideFromIl2CppAttribute : Attribute { }
-}
-
 namespace Il2CppInterop.Runtime
 {
     /// <summary>Class handles: one non-zero handle per wrapped type.</summary>
