@@ -146,7 +146,6 @@ namespace MelonLoader
     {
         private readonly List<LemonAction<T1, T2>> _subs = new List<LemonAction<T1, T2>>();
         public void Subscribe(LemonAction<T1, T2> action, int priority = 0, bool unsubscribeOnFirstInvocation = false) { _subs.Add(action); }
-        public void Unsubscribe(LemonAction<T1, T2> action) { _subs.Remove(action); }
         public void Invoke(T1 a, T2 b) { foreach (var s in _subs.ToArray()) s(a, b); }
     }
 

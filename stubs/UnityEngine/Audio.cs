@@ -41,10 +41,8 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) { }
     }

@@ -214,8 +214,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
-        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }
 
     public class ScriptableObject : Object
@@ -241,7 +239,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
@@ -367,7 +364,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject is not null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -389,15 +385,6 @@ namespace UnityEngine
         public Transform root { get { Transform t = this; while (t._parent is not null) t = t._parent; return t; } }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-        public int GetSiblingIndex() => _parent is null ? 0 : _parent.Children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent is null) return;
-            _parent.Children.Remove(this);
-            _parent.Children.Insert(Mathf.Clamp(index, 0, _parent.Children.Count), this);
-        }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         /// <summary>A child by name, or a path of names separated by '/'.</summary>
         public Transform Find(string n)
@@ -471,8 +458,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
@@ -517,8 +502,6 @@ namespace UnityEngine
         public Vector2 pivot { get => _pivot; set { _pivot = value; Sync(); } }
         public Vector2 anchoredPosition { get => _pos; set { _pos = value; Sync(); } }
         public Vector2 sizeDelta { get => _size; set { _size = value; Sync(); } }
-        public Vector2 offsetMin { get => _pos - Vector2.Scale(_size, _pivot); }
-        public Vector2 offsetMax { get => _pos + Vector2.Scale(_size, Vector2.one - _pivot); }
 
         private Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
 

@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
@@ -27,7 +26,6 @@ namespace UnityEngine
         public int width { get; protected set; }
         public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         internal virtual Color Px(int x, int y) => Color.clear;
     }
 
@@ -47,7 +45,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
         public bool isReadable { get; private set; } = true;
-        public int mipmapCount => 1;
 
         private static int Bpp(TextureFormat f) => f switch
         {
@@ -92,7 +89,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { Readable(); Put(x, y, color); }
-        public Color GetPixel(int x, int y) { Readable(); return Px(x, y); }
 
         public void SetPixels32(Il2CppStructArray<Color32> colors)
         {
@@ -230,7 +226,6 @@ namespace UnityEngine
     {
         private Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         private Dictionary<string, float> _floats = new Dictionary<string, float>();
-        private Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
         private HashSet<string> _keywords = new HashSet<string>();
         private static Material _default;
 
@@ -248,7 +243,6 @@ namespace UnityEngine
         {
             _colors = new Dictionary<string, Color>(s._colors);
             _floats = new Dictionary<string, float>(s._floats);
-            _textures = new Dictionary<string, Texture>(s._textures);
             _keywords = new HashSet<string>(s._keywords);
         }
 
@@ -263,19 +257,13 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         private string MainColor => shader != null && shader.Properties.Contains("_BaseColor") ? "_BaseColor" : "_Color";
-        private string MainTex => shader != null && shader.Properties.Contains("_BaseMap") ? "_BaseMap" : "_MainTex";
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
-        public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
 
         public bool HasProperty(string name) => shader != null && shader.Properties.Contains(name);
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : (name.Contains("Emission") ? Color.black : Color.white);
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) ? t : null;
-        public void SetTexture(string name, Texture value) => _textures[name] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
@@ -291,7 +279,6 @@ namespace UnityEngine
         public bool isReadable => true;
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount => _v.Length;
         public int subMeshCount
         {
             get => _subs.Count;
@@ -451,8 +438,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
 
         /// <summary>The first live, enabled, active camera tagged "MainCamera".</summary>
@@ -482,7 +467,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
     }
 
     public static class RectTransformUtility

@@ -15,7 +15,6 @@ namespace UnityEngine
         public EventType type { get; set; } = EventType.Repaint;
         public Vector2 mousePosition { get; set; }
         public int button { get; set; }
-        public KeyCode keyCode { get; set; }
         public void Use() => type = EventType.Used;
     }
 
@@ -61,8 +60,6 @@ namespace UnityEngine
         public static readonly List<(Rect rect, string text)> Drawn = new List<(Rect rect, string text)>();
 
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static GUISkin skin { get; set; } = new GUISkin();

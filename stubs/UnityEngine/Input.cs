@@ -29,15 +29,12 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; private set; }
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
 
         // Host side.
         /// <summary>Presses or releases a key; a change shows in GetKeyDown/GetKeyUp until NextFrame.</summary>
@@ -59,7 +56,6 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
 
@@ -104,7 +100,6 @@ namespace UnityEngine.InputSystem.Controls
         internal ButtonControl(int button) { _button = button; }
         public bool isPressed => Input.GetMouseButton(_button);
         public bool wasPressedThisFrame => Input.GetMouseButtonDown(_button);
-        public bool wasReleasedThisFrame => Input.GetMouseButtonUp(_button);
     }
 
     public class Vector2Control

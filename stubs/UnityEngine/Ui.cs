@@ -40,11 +40,8 @@ namespace UnityEngine.UI
 
     public class LayoutElement : Behaviour
     {
-        public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
         public bool ignoreLayout { get; set; }
     }
@@ -72,7 +69,6 @@ namespace UnityEngine.UI
 
     public class Selectable : Behaviour
     {
-        public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
     }
 
