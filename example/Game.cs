@@ -35,9 +35,7 @@ namespace Example
             Frames(60);
             SaveFolder = Path.Combine(Path.GetTempPath(), "supernova-example", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(SaveFolder);
-            LoadManager.Instance.StartGame(SaveFolder);
-            SceneLoaded(1, "Main");
-            Frame();
+            OpenSave();
         }
 
         /// <summary>What MelonLoader does with a mod's assembly.</summary>
@@ -56,6 +54,12 @@ namespace Example
             SaveManager.Instance.Save();
             LoadManager.Instance.ExitToMenu();
             Frame();
+            OpenSave();
+        }
+
+        // The save starts to load, the main scene comes in and gets back who the player knows, and the first frame plays.
+        private void OpenSave()
+        {
             LoadManager.Instance.StartGame(SaveFolder);
             SceneLoaded(1, "Main");
             LoadManager.Instance.RestoreNPCs();

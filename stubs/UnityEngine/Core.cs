@@ -74,12 +74,6 @@ namespace UnityEngine
         {
             if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is GameObject go) return (T)(Object)CloneGameObject(go, null, true);
-            if (original is Component comp)
-            {
-                var map = new Dictionary<Object, Object>();
-                CloneGameObject(comp.gameObject, null, true, map);
-                return (T)map[comp];
-            }
             var o = (T)Copy(original);
             o.name = original.name + "(Clone)";
             return o;
@@ -87,28 +81,19 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            if (parent is null) return Instantiate(original);
-            if (original is GameObject go) return (T)(Object)CloneGameObject(go, parent, false);
-            if (original is Component comp)
-            {
-                var map = new Dictionary<Object, Object>();
-                CloneGameObject(comp.gameObject, parent, false, map);
-                return (T)map[comp];
-            }
-            return Instantiate(original);
+            return parent is not null && original is GameObject go ? (T)(Object)CloneGameObject(go, parent, false) : Instantiate(original);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T o = Instantiate(original);
-            Transform t = o is GameObject g ? g.transform : (o as Component)?.transform;
-            if (t is not null) { t.position = position; t.rotation = rotation; }
+            if (o is GameObject g) { g.transform.position = position; g.transform.rotation = rotation; }
             return o;
         }
 
-        private static GameObject CloneGameObject(GameObject src, Transform parent, bool worldStays, Dictionary<Object, Object> map = null)
+        private static GameObject CloneGameObject(GameObject src, Transform parent, bool worldStays)
         {
-            map ??= new Dictionary<Object, Object>();
+            var map = new Dictionary<Object, Object>();
             GameObject root = CloneTree(src, map);
             root.name = src.name + "(Clone)";
             if (parent is null)
