@@ -257,7 +257,7 @@ namespace SupernovaMod.Tests
             Assert.Contains("[text] Ines Okoro: Hey, could you get me", L.Run("deal Ines"));
             L.G.Frames(60 * 300);
             Assert.Contains("Damon Kerr offers no deal", L.Run("deal Damon"));   // held back, and the clock goes on from the first
-            L.G.Frames(60 * 301);
+            L.G.Frames(60 * 300 - 4);   // each command above played one frame: this ask comes exactly 600 s after the first
             Assert.Contains("[text] Damon Kerr: Hey, could you get me", L.Run("deal Damon"));
         }
 

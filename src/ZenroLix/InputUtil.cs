@@ -37,7 +37,7 @@ namespace ZenroLix
                 {
                     var m = UnityEngine.InputSystem.Mouse.current;
                     if (m == null) return false;
-                    var b = button == 0 ? m.leftButton : button == 1 ? m.rightButton : m.middleButton;
+                    var b = button == 0 ? m.leftButton : m.rightButton;
                     return b.wasPressedThisFrame;
                 }
                 catch { return false; }

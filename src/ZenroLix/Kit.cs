@@ -30,7 +30,8 @@ namespace ZenroLix
         // tell apart.
         public static string Prefix { get; internal set; } = "";
 
-        // Read when the catalog registers its items, so a changed setting applies after a restart.
+        // Read when the catalog registers its items, so the shop's prices change after a restart; the lab
+        // also reads it at each call, when a worker restocks and when the supplier is made.
         public static Func<float> PriceMultiplier;
 
         // The game shops a mod's items are meant for. The kit stocks no shop itself, and an item marked

@@ -118,8 +118,10 @@ namespace ZenroLix
             string hint = null;
             if (held != null && Kit.CustomPlace.TryGetValue(held.Id, out var custom) && custom != null)
             {
-                PickupHold.Held(null);
                 custom(held, cam, pl, out hint);
+                // The handler gives the hint; a piece aimed at is still picked up as with an empty hand.
+                RaycastHit at;
+                Hold(Aim(cam, Reach, pl, out at) ? FindPlaced(at.collider) : null);
                 return hint;
             }
             RaycastHit hit;
@@ -128,8 +130,6 @@ namespace ZenroLix
             if (p != null) return Vector3.Distance(cam.transform.position, hit.point) <= Reach ? Aimed(p, hit) : null;
             PickupHold.Held(null);
             if (held == null || held.Kind != PlaceKind.Ground) return null;
-            // Only fairly level ground takes a piece: floors and terrain, not walls.
-            if (hit.normal.y < 0.7f) return held.Name + ": aim at the ground to place it.";
             if (!InputUtil.MouseDown(0)) return held.Name + ": [Left Click] Place";
             PlaceFree(held, hit.point, Facing(hit.point, pl.transform.position, held.RotateStep));
             slot.ChangeQuantity(-1, false);
@@ -144,10 +144,15 @@ namespace ZenroLix
             bool free = Kit.MayPickUp(p);
             if (!Kit.Use.TryGetValue(p.Spec.Id, out var use) || use == null || !use(p, hit, out hint))
                 hint = p.Spec.Name + (free ? "    [Hold Right Click] Pick up" : "");
-            // Use may have opened a screen, and then the hold waits.
-            if (!free || Kit.IsBusy()) { PickupHold.Held(null); return hint; }
-            if (PickupHold.Held(p.Go)) PickUp(p);
+            Hold(p);
             return hint;
+        }
+
+        // Use may have opened a screen, and then the hold waits.
+        private static void Hold(Placed p)
+        {
+            if (p == null || !Kit.MayPickUp(p) || Kit.IsBusy()) PickupHold.Held(null);
+            else if (PickupHold.Held(p.Go)) PickUp(p);
         }
 
         // The piece goes back into the pockets, or stays where it is when they're full.

@@ -52,8 +52,10 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; private set; }
-        public static float unscaledTime { get; private set; }
+        // Summed in doubles, so a long run's clock doesn't drift.
+        private static double _time, _unscaledTime;
+        public static float time => (float)_time;
+        public static float unscaledTime => (float)_unscaledTime;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
@@ -64,9 +66,9 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            unscaledTime += dt;
+            _unscaledTime += dt;
             deltaTime = dt * timeScale;
-            time += deltaTime;
+            _time += (double)dt * timeScale;
         }
     }
 
