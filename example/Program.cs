@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Economy;
@@ -32,6 +33,7 @@ namespace Example
                 Console.WriteLine("> " + line.Trim());
                 if (!Run(game, line)) break;
             }
+            try { Directory.Delete(game.SaveFolder, true); } catch (IOException) { }
         }
 
         private sealed class Bad : Exception { public Bad(string m) : base(m) { } }

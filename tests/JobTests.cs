@@ -1,4 +1,6 @@
 // One test a job (DESIGN.md, "The jobs"), each through the mod as the example starts and drives it.
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using DordeTia;
 using Example;
@@ -37,11 +39,33 @@ namespace SupernovaMod.Tests
         [Fact]
         public void Job02_SettingsChangeWhatTheirDescriptionsSay()
         {
-            L.Run("set TimeMultiplier 0.5", "set WorkersWalk false", "set PriceMultiplier 2", "set SupplierStash rail YARD");
+            // Read from the user's preferences file when the game starts: the stash and the shop's prices.
+            string dir = Directory.CreateTempSubdirectory("supernova-prefs").FullName;
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "UserData"));
+                File.WriteAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg"), "[Supernova]\nSupplierStash = \"Rail Yard\"\nPriceMultiplier = 2\n");
+                var run = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "Example.dll"))
+                    { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true });
+                run.StandardInput.Write("phone shop\nquit\n");
+                run.StandardInput.Close();
+                Assert.Contains("stash under the rail yard's loading ramp): Stellar Reactor $4800, Gravity Well $6000", run.StandardOutput.ReadToEnd());
+                run.WaitForExit();
+            }
+            finally { Directory.Delete(dir, true); }
+
+            // Changed while playing: batch times, and a worker loads from where they stand.
+            L.Run("set TimeMultiplier 0.5", "set WorkersWalk false");
             Assert.Equal(30f, LabStations.Minutes(Def.Station("nv_reactor").Recipes[0]));
-            Assert.False(LabHost.WorkersWalk);
-            Assert.Equal(2f, ZenroLix.Kit.PriceMultiplier());
-            Assert.Equal("a3c9e2d1-47f0-4b8e-b5d2-1e6f80c4a927", LabHost.StashDrop);
+            var st = L.Place("nv_reactor");
+            Vector3 stands = World.Worker.transform.position;
+            L.Run("key E", "frames 2", "click Worker: none", "key Escape");
+            var supply = LabWorkers.Find(LabWorkers.Shelves(st), st.Job.Supply).S;
+            supply.InsertItem(Registry.GetItem("ogkush").GetDefaultInstance(2));
+            supply.InsertItem(Registry.GetItem("nv_hydrogen").GetDefaultInstance(1));
+            L.Run("frames 130");
+            Assert.Single(st.Queue);
+            Assert.Equal(stands, World.Worker.transform.position);
             L.Run("set SupplierStash Nowhere");
             Assert.Equal(Def.StashDrop, LabHost.StashDrop);
             Assert.Contains("there's no dead drop called 'Nowhere' (try one of: Water Tower, Rail Yard, Chapel Steps, Old Bridge)", L.Out.ToString());

@@ -1,10 +1,11 @@
 // Stand-in for MelonLoader, the mod loader that hosts the mod in the game: the mod base and its info attribute,
-// the logger (to the console), preferences a user can change, the scene-loaded event and frame-stepped
-// coroutines. The example program plays the loader's part and calls these.
+// the logger (to the console), preferences a user can change (read from the user's file as entries are made), the
+// scene-loaded event and frame-stepped coroutines. The example program plays the loader's part and calls these.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 
 namespace MelonLoader
 {
@@ -93,6 +94,7 @@ namespace MelonLoader
             if (GetEntry(identifier) is MelonPreferences_Entry<T> had) return had;
             var e = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name ?? identifier,
                 Description = description, Category = this, Value = default_value, DefaultValue = default_value };
+            if (MelonPreferences.TryRead(MelonPreferences.FromFile(Identifier, identifier), typeof(T), out object v)) e.Value = (T)v;
             Entries.Add(e);
             return e;
         }
@@ -129,14 +131,41 @@ namespace MelonLoader
             {
                 var e = c.GetEntry(identifier);
                 if (e == null) continue;
-                try
-                {
-                    e.BoxedValue = Convert.ChangeType(text, e.GetReflectedType(), CultureInfo.InvariantCulture);
-                    return true;
-                }
-                catch (Exception) { return false; }
+                if (!TryRead(text, e.GetReflectedType(), out object v)) return false;
+                e.BoxedValue = v;
+                return true;
             }
             return false;
+        }
+
+        internal static bool TryRead(string text, Type type, out object value)
+        {
+            value = null;
+            if (text == null) return false;
+            try { value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture); return true; }
+            catch (Exception) { return false; }
+        }
+
+        /// <summary>An entry's text in the user's file, UserData/MelonPreferences.cfg under the folder the game is
+        /// started in: "[Category]" lines, then "Entry = value" lines, strings in double quotes. Null when absent.</summary>
+        internal static string FromFile(string category, string entry)
+        {
+            string path = Path.Combine(Environment.CurrentDirectory, "UserData", "MelonPreferences.cfg");
+            if (!File.Exists(path)) return null;
+            string at = null;
+            foreach (string line in File.ReadAllLines(path))
+            {
+                string l = line.Trim();
+                int eq = l.IndexOf('=');
+                if (l.StartsWith("[") && l.EndsWith("]")) at = l.Substring(1, l.Length - 2).Trim();
+                else if (eq > 0 && string.Equals(at, category, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(l.Substring(0, eq).Trim(), entry, StringComparison.OrdinalIgnoreCase))
+                {
+                    string v = l.Substring(eq + 1).Trim();
+                    return v.Length >= 2 && v[0] == '"' && v[v.Length - 1] == '"' ? v.Substring(1, v.Length - 2) : v;
+                }
+            }
+            return null;
         }
     }
 
