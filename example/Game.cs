@@ -107,8 +107,44 @@ namespace Example
         /// <summary>The last frame's GUI text, one label a line, with where it is (top-left GUI pixels).</summary>
         public void PrintScreen()
         {
-            if (GUI.Drawn.Count == 0) Out.WriteLine("(nothing on screen)");
+            if (GUI.Drawn.Count + GUI.Pictures.Count == 0) Out.WriteLine("(nothing on screen)");
             foreach (var d in GUI.Drawn) Out.WriteLine($"  ({d.rect.x:0},{d.rect.y:0}) {Flat(d.text)}");
+            foreach (var p in GUI.Pictures)
+                Out.WriteLine($"  ({p.rect.x:0},{p.rect.y:0}) picture '{p.texture.name}' {p.texture.width}x{p.texture.height}, {p.rect.width:0}x{p.rect.height:0} in {p.color}");
+        }
+
+        /// <summary>Every active object within r metres of the player, the ground left out, as a tree under its root:
+        /// name, local position and rotation, and its light and its renderer's material where it has them.</summary>
+        public void PrintScene(float r)
+        {
+            Vector3 at = Il2CppScheduleOne.PlayerScripts.Player.Local.transform.position;
+            var roots = new List<Transform>();
+            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>())
+                if (t.parent == null && t.name != "Ground" && Near(t, at, r)) roots.Add(t);
+            if (roots.Count == 0) Out.WriteLine("(nothing within " + r + " m)");
+            foreach (var t in roots) PrintTree(t, at, r, "  ");
+        }
+
+        // Whether it or an active part of it is within r of the point.
+        private static bool Near(Transform t, Vector3 at, float r)
+        {
+            if (!t.gameObject.activeInHierarchy) return false;
+            if (Vector3.Distance(t.position, at) <= r) return true;
+            for (int i = 0; i < t.childCount; i++) if (Near(t.GetChild(i), at, r)) return true;
+            return false;
+        }
+
+        private void PrintTree(Transform t, Vector3 at, float r, string indent)
+        {
+            string line = $"{indent}{t.name} at {t.localPosition} turned {t.localEulerAngles}";
+            var light = t.GetComponent<Light>();
+            if (light != null) line += $", light {light.color} range {light.range} intensity {light.intensity}";
+            var m = t.GetComponent<Renderer>()?.sharedMaterial;
+            if (m != null) line += $", material {m.name} {m.color}"
+                + (m.HasProperty("_EmissionColor") && m.IsKeywordEnabled("_EMISSION") ? " emission " + m.GetColor("_EmissionColor") : "");
+            Out.WriteLine(line);
+            for (int i = 0; i < t.childCount; i++)
+                if (Near(t.GetChild(i), at, r)) PrintTree(t.GetChild(i), at, r, indent + "  ");
         }
 
         /// <summary>Clicks the middle of the last frame's label holding the text; false when there is none.</summary>

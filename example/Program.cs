@@ -60,6 +60,7 @@ namespace Example
                     case "release": Input.SetKey(Key(a), false); g.Frame(); break;
                     case "click": if (!g.Click(Rest(1))) o.WriteLine("nothing on screen says '" + Rest(1) + "'"); break;
                     case "screen": g.PrintScreen(); return true;
+                    case "scene": g.PrintScene(a.Length > 1 ? Count(a, 1) : 10f); return true;
                     case "pockets":
                         int shown = 0;
                         foreach (HotbarSlot s in inv.hotbarSlots)

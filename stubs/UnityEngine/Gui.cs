@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI in UnityEngine (the engine, not rebuilt here): GUI, GUIStyle, GUISkin,
-// Event. Nothing is drawn: each label or box with text is recorded in GUI.Drawn, which the host clears with
-// GUI.BeginFrame() and reads to print the screen or click a label by its rect.
+// Event. Nothing is drawn: each label or box with text is recorded in GUI.Drawn, and one with no text over a
+// background texture in GUI.Pictures, which the host clears with GUI.BeginFrame() and reads to print the screen or
+// click a label by its rect.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -59,20 +60,27 @@ namespace UnityEngine
         /// <summary>The text drawn this frame, in drawing order (labels and boxes with text).</summary>
         public static readonly List<(Rect rect, string text)> Drawn = new List<(Rect rect, string text)>();
 
+        /// <summary>The pictures drawn this frame (no text, a background texture) and the GUI colour of each.</summary>
+        public static readonly List<(Rect rect, Texture2D texture, Color color)> Pictures = new List<(Rect rect, Texture2D texture, Color color)>();
+
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static GUISkin skin { get; set; } = new GUISkin();
 
         /// <summary>Host side: clears what the last frame drew, before the mod's OnGUI runs.</summary>
-        public static void BeginFrame() => Drawn.Clear();
+        public static void BeginFrame() { Drawn.Clear(); Pictures.Clear(); }
 
-        private static void Record(Rect r, string text) { if (!string.IsNullOrEmpty(text)) Drawn.Add((r, text)); }
+        private static void Record(Rect r, string text, GUIStyle style = null)
+        {
+            if (!string.IsNullOrEmpty(text)) Drawn.Add((r, text));
+            else if (style?.normal.background != null) Pictures.Add((r, style.normal.background, color));
+        }
 
         public static void Label(Rect position, string text) => Record(position, text);
-        public static void Label(Rect position, string text, GUIStyle style) => Record(position, text);
+        public static void Label(Rect position, string text, GUIStyle style) => Record(position, text, style);
         public static void Box(Rect position, string text) => Record(position, text);
-        public static void Box(Rect position, string text, GUIStyle style) => Record(position, text);
+        public static void Box(Rect position, string text, GUIStyle style) => Record(position, text, style);
         public static void DrawTexture(Rect position, Texture image) { }
     }
 }
