@@ -6,10 +6,13 @@ using DordeTia;
 using Example;
 using HarmonyLib;
 using Il2CppScheduleOne;
+using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Product.Packaging;
+using Il2CppScheduleOne.UI.Phone.ProductManagerApp;
+using Il2CppScheduleOne.UI.Relations;
 using MelonLoader;
 using UnityEngine;
 using Xunit;
@@ -29,7 +32,7 @@ namespace SupernovaMod.Tests
             foreach (string id in new[] { "nv_reactor", "nv_well", "nv_hydrogen", "nv_ions", "nv_void" })
             {
                 Assert.NotNull(ZenroLix.Catalog.Get(id));
-                Assert.NotNull(Registry.GetItem(id)?.Icon);
+                Assert.True(Lab.Shows(Registry.GetItem(id).Icon));
             }
             Assert.Equal(2400f, Registry.GetItem("nv_reactor").BasePurchasePrice);
             var owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(Customer), "OfferContract")).Owners;
@@ -110,6 +113,12 @@ namespace SupernovaMod.Tests
             Assert.Equal(before + 1, quentin.MSGConversation.Messages.Count(m => m.StartsWith("Quentin Ashby.")));
             L.Run("frames 300");
             Assert.Equal(before + 1, quentin.MSGConversation.Messages.Count(m => m.StartsWith("Quentin Ashby.")));
+            // Someone Quentin knows, not yet a customer: their map marker shows, and their contact card lights up.
+            var margot = L.Game(LabNpcs.Customers.First(c => c.ID == "nv_margot"));
+            margot.RelationData.Unlocked = false;
+            L.Run("frames 200");
+            Assert.True(margot.GetComponent<Customer>()._potentialCustomerPoI_k__BackingField.enabled);
+            Assert.False(Object.FindObjectsOfType<RelationCircle>(true).Single(rc => rc.AssignedNPC == margot).Blackout);
         }
 
         [Fact]
@@ -126,8 +135,13 @@ namespace SupernovaMod.Tests
             ElleFen.FortifyApi.SetData("First_supernova", null);
             var vesper = L.Game(LabNpcs.SupplierNpc).MSGConversation.Messages;
             int told = vesper.Count(m => m.StartsWith("Your first Supernova."));
-            LabProducts.Made(nova);
-            LabProducts.Made(red);
+            // Made at a reactor: Red Giants, then Supernovas from the ones given.
+            var st = L.Place("nv_reactor");
+            L.Run("give ogkush 2", "give nv_hydrogen 2", "set TimeMultiplier 0.05");
+            LabStations.Load(st, 0, 1);
+            L.Run("minutes 5", "give " + red.Id + " 2");
+            Assert.Equal(1, LabStations.Load(st, 1, 1));
+            L.Run("minutes 6");
             var found = S1API.Products.ProductManager.DiscoveredProducts.Select(p => p.ID).ToList();
             Assert.Contains(nova.Id, found);
             Assert.Contains(red.Id, found);
@@ -138,6 +152,7 @@ namespace SupernovaMod.Tests
             var kind = S1API.Products.ProductKind.All.Single(k => k.ID == "eldelio.supernova:stellar").Metadata;
             Assert.Equal("Stellar", kind.DisplayName);
             Assert.NotNull(kind.Icon);
+            Assert.True(Lab.Shows(Registry.GetItem(nova.Id).Icon));
 
             // An earlier version's listing of the base product is taken off, once per save.
             ProductManager.Instance.SetProductListed(red.Id, true);
@@ -164,6 +179,7 @@ namespace SupernovaMod.Tests
             string nova = Def.Product("supernova").Id;
             var prod = Registry.GetItem<ProductDefinition>(nova);
             Sprite was = prod.Icon;
+            Assert.True(Lab.Shows(ProductIconManager.GetIcon(nova, "nv_capsule")));
             var tex = new Texture2D(8, 8, TextureFormat.RGBA32, false);
             tex.SetPixels32(Enumerable.Repeat(new Color32(200, 40, 20, 255), 64).ToArray());
             tex.Apply();
@@ -178,6 +194,38 @@ namespace SupernovaMod.Tests
             }
             finally { prod.Icon = was; }
             Assert.Contains("Order list: 6 rows, so the list scrolls.", L.Run("phone shop"));
+        }
+
+        [Fact]
+        public void Job06_ProductManagerRowsShowTheirOwnPicture()
+        {
+            L.Run("phone products");
+            var row = PlayerSingleton<ProductManagerApp>.Instance.entries[0];
+            row.Icon.sprite = Registry.GetItem("meth").Icon;
+            L.Run("frames 960");
+            Assert.Same(row.Definition.Icon, row.Icon.sprite);
+        }
+
+        [Fact]
+        public void Job06_MessageContactCardsAreSetRight()
+        {
+            var damon = L.Game(LabNpcs.Customers.First(c => c.ID == "nv_damon"));
+            // Damon's card is gone when he texts hello.
+            damon.MSGConversation._sender = null;
+            damon.RelationData.Unlocked = false;
+            ElleFen.FortifyApi.SetData("Hello_nv_damon", null);
+            L.Run("unlock Damon", "frames 300");
+            Assert.Equal("Damon Kerr", damon.MSGConversation._sender._name);
+            Assert.Equal("nv_damon", damon.MSGConversation._sender._npcId);
+        }
+
+        [Fact]
+        public void Job06_WithNothingListedThePlayerIsToldAfterALoad()
+        {
+            var listed = ProductManager.ListedProducts.ToList();
+            ProductManager.ListedProducts.Clear();
+            try { Assert.Contains("[notice] Supernova: Nothing is listed for sale in your Product Manager", L.Run("load", "minutes 15")); }
+            finally { foreach (var p in listed) ProductManager.ListedProducts.Add(p); }
         }
 
         [Fact]
@@ -234,15 +282,18 @@ namespace SupernovaMod.Tests
         {
             S1API.GameTime.TimeManager.SetTime(S1API.GameTime.TimeManager.ElapsedDays + 1, 2330);
             var st = L.Place("nv_reactor");
+            Assert.NotSame(st.LampOn, st.Lamp.sharedMaterial);
             L.Run("give ogkush 2", "give nv_hydrogen 1");
             LabStations.Load(st, 0, 1);
             L.Run("minutes 30");
             Assert.True(st.Busy.activeSelf);
+            Assert.Same(st.LampOn, st.Lamp.sharedMaterial);
             Assert.All(st.TrayParts, t => Assert.False(t.gameObject.activeSelf));
             string log = L.Run("minutes 31");
             Assert.Contains("[notice] Supernova: The Stellar Reactor is done: 2 ready to take.", log);
             Assert.Equal(0, S1API.GameTime.TimeManager.CurrentTime / 100);
             Assert.False(st.Busy.activeSelf);
+            Assert.NotSame(st.LampOn, st.Lamp.sharedMaterial);
             Assert.All(st.TrayParts, t => Assert.True(t.gameObject.activeSelf));
             Assert.Equal(2, st.ReadyCount);
         }
@@ -272,6 +323,11 @@ namespace SupernovaMod.Tests
         {
             var st = L.Place("nv_reactor");
             Assert.NotNull(LabModels.Find(st.P.Go.transform, "Plasma").Find("nv_Light"));
+            var core = ZenroLix.Models.Cached("glb_nv_pulse_core");
+            L.Run("frames 200");
+            Color glow = core.GetColor("_EmissionColor");
+            L.Run("frames 20");
+            Assert.NotEqual(glow, core.GetColor("_EmissionColor"));
             string nova = Def.Product("supernova").Id, hole = Def.Product("black-hole").Id;
             L.Run("give " + nova + " 3", "give " + hole + " 1");
             Assert.Contains("starstruck for a while (dose 1)", L.Run("consume " + nova));

@@ -68,6 +68,9 @@ namespace SupernovaMod.Tests
         /// <summary>The GUI text drawn in the last frame, one label a line.</summary>
         public string Screen() => string.Join("\n", GUI.Drawn.Select(d => d.text));
 
+        /// <summary>Whether a picture shows anything: some pixel isn't fully transparent.</summary>
+        public static bool Shows(Sprite s) => LabPack.Read(s, out _, out _).Any(p => p.a > 0);
+
         /// <summary>How many of an item the pockets hold.</summary>
         public int Count(string id) => (int)PlayerSingleton<PlayerInventory>.Instance.GetAmountOfItem(id);
 

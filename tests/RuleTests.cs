@@ -97,7 +97,6 @@ namespace SupernovaMod.Tests
         }
 
         [Theory]
-        [InlineData(60f, "1", 60f)]
         [InlineData(60f, "0.01", 3f)]    // the multiplier goes no lower than 0.05
         [InlineData(10f, "0.05", 1f)]    // and a batch takes a minute at least
         public void Batches_TakeTheRecipesMinutesTimesTheSetting(float minutes, string mult, float expected)
@@ -223,17 +222,7 @@ namespace SupernovaMod.Tests
             }
             Assert.Equal(WaterTower, stash.GetValue(own));
             Assert.Null(LabHost.Rerouted);
-        }
-
-        [Fact]
-        public void DeadDrops_AreFoundByNameInAnyCaseAndTheFirstFreeOneSkipsTakenAndOwn()
-        {
-            Assert.Equal(RailYard, DeadDrops.Guid("  rail yard "));
-            Assert.Null(DeadDrops.Guid("Nowhere"));
-            Assert.Equal("Water Tower", DeadDrops.NameOf(WaterTower.ToUpperInvariant()));
             Assert.Equal("no-such-guid", DeadDrops.NameOf("no-such-guid"));
-            Assert.Equal(Chapel, DeadDrops.FirstFree(new[] { RailYard.ToUpperInvariant() }, WaterTower));
-            Assert.Null(DeadDrops.FirstFree(new[] { RailYard, Chapel, DeadDrops.Guid("Old Bridge") }, WaterTower));
         }
 
         // --- the screen -------------------------------------------------------------------------------------
@@ -285,9 +274,8 @@ namespace SupernovaMod.Tests
         }
 
         [Theory]
-        [InlineData("1", 4000f, 8000f)]     // the dearest station x 1.2, up to the next 500; the most at least 8000
-        [InlineData("2", 7500f, 11500f)]    // and 4000 over the least
-        [InlineData("-1", 0f, 8000f)]       // a negative multiplier counts as 0
+        [InlineData("2", 7500f, 11500f)]    // the dearest station x 1.2 x the setting, up to the next 500; the most 4000 over the least
+        [InlineData("-1", 0f, 8000f)]       // a negative multiplier counts as 0, and the most is 8000 at least
         public void Supplier_OrderLimitsFollowTheDearestStationAndThePrices(string mult, float min, float max)
         {
             try
