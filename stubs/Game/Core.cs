@@ -85,7 +85,6 @@ namespace Il2CppScheduleOne.DevUtilities
     public abstract class NetworkSingleton<T> : Il2CppFishNet.Object.NetworkBehaviour where T : NetworkSingleton<T>
     {
         public static T Instance { get; set; }
-        public static bool InstanceExists => Instance != null;
         protected NetworkSingleton() { Instance = (T)this; }
     }
 }

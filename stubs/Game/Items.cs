@@ -124,10 +124,8 @@ namespace Il2CppScheduleOne.Product
     {
         public EDrugType DrugType;
         public float Price;
-        public float Addictiveness;
         public EQuality DefaultQuality = EQuality.Standard;
         public Core.Items.Framework.ELegalStatus LegalStatus;
-        public List<string> Properties = new List<string>();
         public List<PackagingDefinition> ValidPackagings = new List<PackagingDefinition>();
 
         public override ItemInstance GetDefaultInstance(int quantity = 1)
@@ -161,10 +159,7 @@ namespace Il2CppScheduleOne.Product
 
         /// <summary>An NPC takes this product (a sample, a deal): called by the game where that happens.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ApplyEffectsToNPC(NPCs.NPC npc)
-        {
-            if (npc != null) npc.LastProductTaken = ID;
-        }
+        public void ApplyEffectsToNPC(NPCs.NPC npc) { }
     }
 
     /// <summary>Products the player knows of (discovered) and offers for sale (listed).</summary>
@@ -271,12 +266,6 @@ namespace Il2CppScheduleOne.Storage
         public int HowManyCanFit(ItemInstance item) { return ItemSlot.HowManyCanFit(ItemSlots, item); }
         public bool CanItemFit(ItemInstance item, int quantity = 1) { return HowManyCanFit(item) >= quantity; }
         public void InsertItem(ItemInstance item, bool network = true) { ItemSlot.Insert(ItemSlots, item); }
-
-        /// <summary>The player opens it: the game's storage screen shows it.</summary>
-        public void Open()
-        {
-            if (Singleton<UI.StorageMenu>.InstanceExists) Singleton<UI.StorageMenu>.Instance.Open(this);
-        }
 
         /// <summary>Host helper: sets the name and makes that many empty slots.</summary>
         public void Setup(string name, int slots)

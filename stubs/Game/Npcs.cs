@@ -24,8 +24,6 @@ namespace Il2CppScheduleOne.NPCs
         public EMapRegion Region;
         public NPCRelationData RelationData = new NPCRelationData();
         public Sprite MugshotSprite;
-        /// <summary>The id of the last product this NPC took.</summary>
-        public string LastProductTaken;
         private MSGConversation _convo;
 
         public string FullName => string.IsNullOrEmpty(LastName) ? FirstName : FirstName + " " + LastName;
@@ -41,7 +39,6 @@ namespace Il2CppScheduleOne.NPCs
                     _sender = new MessageContactInfo { _name = FullName, _npcId = ID, _icon = MugshotSprite }
                 });
             }
-            set { _convo = value; }
         }
     }
 }
@@ -116,7 +113,6 @@ namespace Il2CppScheduleOne.Economy
         public NPC NPC
         {
             get { if (_npc == null) _npc = GetComponent<NPC>(); return _npc; }
-            set { _npc = value; }
         }
 
         /// <summary>The map marker that shows this NPC as someone who could become a customer.</summary>
@@ -195,7 +191,6 @@ namespace Il2CppScheduleOne.Economy
         public NPC NPC
         {
             get { if (_npc == null) _npc = GetComponent<NPC>(); return _npc; }
-            set { _npc = value; }
         }
 
         /// <summary>The most an order may cost: the higher limit once the player knows the supplier.</summary>
@@ -221,14 +216,13 @@ namespace Il2CppScheduleOne.Map
     public class MapRegionData : Il2CppSystem.Object
     {
         public EMapRegion Region;
-        public string Name = "";
         public Il2CppReferenceArray<DeliveryLocation> RegionDeliveryLocations = new Il2CppReferenceArray<DeliveryLocation>(0);
     }
 
     public class Map : DevUtilities.NetworkSingleton<Map>
     {
         public MapRegionData[] Regions = Array.ConvertAll((EMapRegion[])Enum.GetValues(typeof(EMapRegion)),
-            r => new MapRegionData { Region = r, Name = r.ToString() });
+            r => new MapRegionData { Region = r });
 
         public MapRegionData GetRegionData(EMapRegion region)
         {

@@ -14,11 +14,10 @@ namespace Il2CppScheduleOne.PlayerScripts
     {
         public static Player Local;
         public bool IsLocalPlayer;
-        public ProductItemInstance LastConsumed;
 
         /// <summary>The player takes a product (the game calls this when one is used from the hand).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ConsumeProduct(ProductItemInstance product) { LastConsumed = product; }
+        public void ConsumeProduct(ProductItemInstance product) { }
 
         /// <summary>Uses one of a product from the pockets, as the game does; false if there is none.</summary>
         public bool Consume(string productID)
@@ -104,14 +103,12 @@ namespace Il2CppScheduleOne.PlayerScripts
     public class PlayerCamera : PlayerSingleton<PlayerCamera>
     {
         public Camera Camera;
-        public bool CanLook = true;
-        public bool MouseFree;
         public readonly System.Collections.Generic.List<string> activeUIElements = new System.Collections.Generic.List<string>();
         public int activeUIElementCount => activeUIElements.Count;
 
-        public void FreeMouse() { MouseFree = true; }
-        public void LockMouse() { MouseFree = false; }
-        public void SetCanLook(bool c) { CanLook = c; }
+        public void FreeMouse() { }
+        public void LockMouse() { }
+        public void SetCanLook(bool c) { }
         public void AddActiveUIElement(string name) { if (!activeUIElements.Contains(name)) activeUIElements.Add(name); }
         public void RemoveActiveUIElement(string name) { activeUIElements.Remove(name); }
     }

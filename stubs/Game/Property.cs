@@ -81,11 +81,10 @@ namespace Il2CppScheduleOne.Employees
         public Il2CppSystem.Guid GUID = Il2CppSystem.Guid.NewGuid();
         public EEmployeeType EmployeeType;
         public bool WorkInProgress;
-        public bool IsWorking;
         /// <summary>Whether they are at work now (the example's world sets it).</summary>
         public bool OnShift = true;
 
-        public void MarkIsWorking() { IsWorking = true; }
+        public void MarkIsWorking() { }
         public bool IsAnyWorkInProgress() { return WorkInProgress; }
 
         /// <summary>Sends them to a spot; without a navigation engine they are there at once.</summary>

@@ -18,8 +18,6 @@ namespace Il2CppScheduleOne.UI
     {
         private GridLayoutGroup _grid;
         private RectTransform _close;
-        public bool IsOpen;
-        public StorageEntity OpenedStorageEntity;
 
         public GridLayoutGroup SlotGridLayout { get { Build(); return _grid; } }
         public RectTransform CloseButtonContainer { get { Build(); return _close; } }
@@ -37,10 +35,10 @@ namespace Il2CppScheduleOne.UI
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Open(StorageEntity entity) { OpenedStorageEntity = entity; IsOpen = true; }
+        public void Open(StorageEntity entity) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Close() { IsOpen = false; OpenedStorageEntity = null; }
+        public void Close() { }
     }
 
     /// <summary>The pop-up notices; each one shown is kept in Shown for the host to print.</summary>
@@ -66,8 +64,6 @@ namespace Il2CppScheduleOne.UI.Phone
         public RectTransform EntryContainer;
         public Button ConfirmButton;
         public Text OrderTotalLabel;
-        public bool IsOpen;
-        public string ShopName = "";
 
         internal static RectTransform NewRect(string name, Transform parent, Vector2 size)
         {
@@ -95,15 +91,11 @@ namespace Il2CppScheduleOne.UI.Phone
         public void Open(string shopName, List<ItemDefinition> items)
         {
             Build();
-            ShopName = shopName ?? "";
             while (EntryContainer.childCount > 0) Destroy(EntryContainer.GetChild(0).gameObject);
             for (int i = 0; items != null && i < items.Count; i++)
                 if (items[i] != null) NewRect(items[i].Name, EntryContainer, new Vector2(0f, 56f));
             OrderTotalLabel.text = "$0";
-            IsOpen = true;
         }
-
-        public void Close() { IsOpen = false; }
     }
 }
 
@@ -114,11 +106,9 @@ namespace Il2CppScheduleOne.UI.Phone.ProductManagerApp
     {
         public List<ProductEntry> entries = new List<ProductEntry>();
         public List<ProductEntry> favouriteEntries = new List<ProductEntry>();
-        public bool IsOpen;
 
         public void SetOpen(bool open)
         {
-            IsOpen = open;
             if (open) Refresh();
         }
 

@@ -16,14 +16,12 @@ namespace Il2CppSystem
         private readonly System.Type _t;
         public Type(System.Type t) { _t = t; }
         public string Name { get { return _t.Name; } }
-        public string FullName { get { return _t.FullName; } }
     }
 
     public struct Guid
     {
         private readonly System.Guid _g;
         public Guid(System.Guid g) { _g = g; }
-        public Guid(string s) { _g = System.Guid.Parse(s); }
         public static Guid NewGuid() { return new Guid(System.Guid.NewGuid()); }
         public override string ToString() { return _g.ToString(); }
     }
@@ -44,7 +42,7 @@ namespace Il2CppSystem.Collections.Generic
         public List() { _l = new System.Collections.Generic.List<T>(); }
         public List(IEnumerable<T> items) { _l = new System.Collections.Generic.List<T>(items); }
         public int Count { get { return _l.Count; } }
-        public T this[int index] { get { return _l[index]; } set { _l[index] = value; } }
+        public T this[int index] { get { return _l[index]; } }
         public void Add(T item) { _l.Add(item); }
         public bool Remove(T item) { return _l.Remove(item); }
         public void RemoveAt(int index) { _l.RemoveAt(index); }

@@ -18,7 +18,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         /// <summary>A copied object (MemberwiseClone) is a new native object: it takes a pointer of its own.</summary>
         protected void RenewPointer() { _ptr = NextPointer(); }
         public T TryCast<T>() where T : Il2CppObjectBase { return this as T; }
-        public T Cast<T>() where T : Il2CppObjectBase { return (T)this; }
     }
 }
 

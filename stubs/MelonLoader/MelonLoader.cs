@@ -23,7 +23,6 @@ namespace MelonLoader
     public abstract class MelonBase
     {
         public MelonLogger.Instance LoggerInstance { get; internal set; }
-        public MelonInfoAttribute Info { get; internal set; }
         public virtual void OnInitializeMelon() { }
         public virtual void OnUpdate() { }
         public virtual void OnGUI() { }
@@ -36,7 +35,6 @@ namespace MelonLoader
             var info = (MelonInfoAttribute)Attribute.GetCustomAttribute(asm, typeof(MelonInfoAttribute));
             if (info == null) throw new InvalidOperationException(asm.GetName().Name + " has no MelonInfo");
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             MelonLogger.Msg("Loading " + info.Name + " v" + info.Version + " by " + info.Author);
             mod.OnInitializeMelon();
@@ -193,8 +191,6 @@ namespace MelonLoader
             if (routine != null) Running.Add(routine);
             return routine;
         }
-
-        public static void Stop(object routine) { Running.Remove(routine as IEnumerator); }
 
         /// <summary>Advances each running coroutine by one step; the host calls it once a frame.</summary>
         public static void Process()

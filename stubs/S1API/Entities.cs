@@ -134,7 +134,7 @@ namespace S1API.Entities
             {
                 var c = go.AddComponent<GameCustomer>();
                 GameCustomer.Locals.Add(c);
-                Customer = new NPCCustomer(c, b.CustomerData ?? new CustomerDataBuilder());
+                Customer = new NPCCustomer(c);
             }
             if (IsSupplier || b.SupplierData != null)
             {
@@ -183,12 +183,11 @@ namespace S1API.Entities
             public float Gender, Height = 1f, Weight, PupilDilation, EyebrowScale = 1f, EyebrowThickness = 1f;
             public Color SkinColor = new Color(0.8f, 0.65f, 0.5f, 1f), LeftEyeLidColor, RightEyeLidColor, EyeBallTint = Color.white, HairColor = Color.black;
             public string HairPath = "";
-            public readonly List<AppearanceLayer> FaceLayers = new List<AppearanceLayer>(), BodyLayers = new List<AppearanceLayer>(),
-                AccessoryLayers = new List<AppearanceLayer>();
+            public readonly List<AppearanceLayer> BodyLayers = new List<AppearanceLayer>();
 
-            public AvatarDefaultsBuilder WithFaceLayer(string path, Color color) { FaceLayers.Add(new AppearanceLayer(path, color)); return this; }
-            public AvatarDefaultsBuilder WithBodyLayer(string path, Color color) { BodyLayers.Add(new AppearanceLayer(path, color)); return this; }
-            public AvatarDefaultsBuilder WithAccessoryLayer(string path, Color color) { AccessoryLayers.Add(new AppearanceLayer(path, color)); return this; }
+            public AvatarDefaultsBuilder WithFaceLayer(string path, Color color) { return this; }
+            public AvatarDefaultsBuilder WithBodyLayer(string path, Color color) { BodyLayers.Add(new AppearanceLayer(color)); return this; }
+            public AvatarDefaultsBuilder WithAccessoryLayer(string path, Color color) { return this; }
         }
     }
 
@@ -264,10 +263,7 @@ namespace S1API.Entities
     public class NPCCustomer
     {
         private readonly GameCustomer _c;
-        internal NPCCustomer(GameCustomer c, CustomerDataBuilder data) { _c = c; Data = data; }
-
-        /// <summary>The customer's settings as its prefab gave them.</summary>
-        public CustomerDataBuilder Data { get; }
+        internal NPCCustomer(GameCustomer c) { _c = c; }
 
         /// <summary>The customer considers a deal now, through the game's own deal path; true if an offer went out.</summary>
         public bool ForceDealOffer() => _c != null && _c.TryOfferDeal(true);
@@ -298,11 +294,10 @@ namespace S1API.Entities
 
 namespace S1API.Entities.Appearance
 {
-    /// <summary>A face, body or accessory layer: the asset path and its colour.</summary>
+    /// <summary>A body layer: its colour (the picture drawn for the character reads it).</summary>
     public readonly struct AppearanceLayer
     {
-        public AppearanceLayer(string path, Color color) { Path = path; Color = color; }
-        public string Path { get; }
+        public AppearanceLayer(Color color) { Color = color; }
         public Color Color { get; }
     }
 }
@@ -311,14 +306,12 @@ namespace S1API.Entities.Relation
 {
     public sealed class NPCRelationshipDataBuilder
     {
-        internal float Delta;
         internal bool Unlocked;
-        internal NPCRelationship.UnlockType UnlockType;
         internal readonly List<string> Connections = new List<string>();
 
-        public NPCRelationshipDataBuilder WithDelta(float delta) { Delta = delta; return this; }
+        public NPCRelationshipDataBuilder WithDelta(float delta) { return this; }
         public NPCRelationshipDataBuilder SetUnlocked(bool unlocked) { Unlocked = unlocked; return this; }
-        public NPCRelationshipDataBuilder SetUnlockType(NPCRelationship.UnlockType type) { UnlockType = type; return this; }
+        public NPCRelationshipDataBuilder SetUnlockType(NPCRelationship.UnlockType type) { return this; }
         public NPCRelationshipDataBuilder WithConnectionsById(IEnumerable<string> ids) { if (ids != null) Connections.AddRange(ids); return this; }
     }
 }
@@ -327,11 +320,10 @@ namespace S1API.Entities.Schedule
 {
     public sealed class PrefabScheduleBuilder
     {
-        internal bool DealSignal;
         internal readonly List<(Vector3 To, int At)> Stops = new List<(Vector3, int)>();
 
         /// <summary>The character waits for deals at its stops.</summary>
-        public PrefabScheduleBuilder EnsureDealSignal() { DealSignal = true; return this; }
+        public PrefabScheduleBuilder EnsureDealSignal() { return this; }
         public PrefabScheduleBuilder WalkTo(Vector3 destination, int startTime) { Stops.Add((destination, startTime)); return this; }
     }
 }
@@ -342,29 +334,22 @@ namespace S1API.Entities.Customer
     using S1API.Products;
     using S1API.Properties;
 
-    /// <summary>A customer's settings: spending, orders, standards, affinities and liked properties.</summary>
+    /// <summary>A customer's settings: spending, orders, standards, affinities and liked properties (nothing here
+    /// reads them, so each is dropped).</summary>
     public sealed class CustomerDataBuilder
     {
-        public float MinWeeklySpend, MaxWeeklySpend, MinMutualRelation, MaxMutualRelation, CallPoliceChance, BaseDependence, DependenceMultiplier;
-        public int MinOrdersPerWeek, MaxOrdersPerWeek, OrderTime;
-        public Day PreferredOrderDay;
-        public CustomerStandard Standards;
-        public bool DirectApproach, FirstSampleGuaranteed;
-        public readonly List<(DrugType Type, float Affinity)> Affinities = new List<(DrugType, float)>();
-        public readonly List<PropertyBase> PreferredProperties = new List<PropertyBase>();
-
-        public CustomerDataBuilder WithSpending(float min, float max) { MinWeeklySpend = min; MaxWeeklySpend = max; return this; }
-        public CustomerDataBuilder WithOrdersPerWeek(int min, int max) { MinOrdersPerWeek = min; MaxOrdersPerWeek = max; return this; }
-        public CustomerDataBuilder WithPreferredOrderDay(Day day) { PreferredOrderDay = day; return this; }
-        public CustomerDataBuilder WithOrderTime(int hhmm) { OrderTime = hhmm; return this; }
-        public CustomerDataBuilder WithStandards(CustomerStandard standards) { Standards = standards; return this; }
-        public CustomerDataBuilder AllowDirectApproach(bool allow) { DirectApproach = allow; return this; }
-        public CustomerDataBuilder GuaranteeFirstSample(bool guarantee) { FirstSampleGuaranteed = guarantee; return this; }
-        public CustomerDataBuilder WithMutualRelationRequirement(float min, float max) { MinMutualRelation = min; MaxMutualRelation = max; return this; }
-        public CustomerDataBuilder WithCallPoliceChance(float chance) { CallPoliceChance = chance; return this; }
-        public CustomerDataBuilder WithDependence(float baseAddiction, float dependenceMultiplier) { BaseDependence = baseAddiction; DependenceMultiplier = dependenceMultiplier; return this; }
-        public CustomerDataBuilder WithAffinities(IEnumerable<(DrugType drugType, float affinity)> affinities) { Affinities.AddRange(affinities); return this; }
-        public CustomerDataBuilder WithPreferredProperties(params PropertyBase[] properties) { PreferredProperties.AddRange(properties); return this; }
+        public CustomerDataBuilder WithSpending(float min, float max) { return this; }
+        public CustomerDataBuilder WithOrdersPerWeek(int min, int max) { return this; }
+        public CustomerDataBuilder WithPreferredOrderDay(Day day) { return this; }
+        public CustomerDataBuilder WithOrderTime(int hhmm) { return this; }
+        public CustomerDataBuilder WithStandards(CustomerStandard standards) { return this; }
+        public CustomerDataBuilder AllowDirectApproach(bool allow) { return this; }
+        public CustomerDataBuilder GuaranteeFirstSample(bool guarantee) { return this; }
+        public CustomerDataBuilder WithMutualRelationRequirement(float min, float max) { return this; }
+        public CustomerDataBuilder WithCallPoliceChance(float chance) { return this; }
+        public CustomerDataBuilder WithDependence(float baseAddiction, float dependenceMultiplier) { return this; }
+        public CustomerDataBuilder WithAffinities(IEnumerable<(DrugType drugType, float affinity)> affinities) { return this; }
+        public CustomerDataBuilder WithPreferredProperties(params PropertyBase[] properties) { return this; }
     }
 }
 
@@ -377,7 +362,7 @@ namespace S1API.Entities.Supplier
         public SupplierDataBuilder WithOrderLimits(float minimum, float maximum) { Config.MinOrderLimit = minimum; Config.MaxOrderLimit = maximum; return this; }
         public SupplierDataBuilder WithDeliveryItem(string itemId) { Config.DeliveryItems.Add(itemId); return this; }
         public SupplierDataBuilder WithStashDeadDrop(string deadDropGuid) { Config.StashDeadDropGuid = deadDropGuid; return this; }
-        public SupplierDataBuilder WithRecommendationMessage(string message) { Config.RecommendationMessage = message; return this; }
+        public SupplierDataBuilder WithRecommendationMessage(string message) { return this; }
         public SupplierDataBuilder WithUnlockHint(string hint) { Config.UnlockHint = hint; return this; }
     }
 }
@@ -391,7 +376,6 @@ namespace S1API.Internal.Entities
         public float MinOrderLimit { get; set; } = -1f;
         public float MaxOrderLimit { get; set; } = -1f;
         public List<string> DeliveryItems { get; } = new List<string>();
-        public string RecommendationMessage { get; set; }
         public string UnlockHint { get; set; }
         internal GameSupplier Owner;
     }

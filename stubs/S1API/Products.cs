@@ -84,8 +84,7 @@ namespace S1API.Products
     /// <summary>A product made through <see cref="CustomProductItemCreator"/>.</summary>
     public sealed class CustomProductDefinition : ProductDefinition
     {
-        internal CustomProductDefinition(GameProduct definition, ProductKind kind) : base(definition) { Kind = kind; }
-        public ProductKind Kind { get; }
+        internal CustomProductDefinition(GameProduct definition) : base(definition) { }
     }
 
     public class PackagingDefinition : ItemDefinition
@@ -121,13 +120,12 @@ namespace S1API.Products
         }
     }
 
-    /// <summary>How a kind shows in the Product Manager: its section's name, colour, icon and place.</summary>
+    /// <summary>How a kind shows in the Product Manager: its section's name and icon, and whether it shows (its colour
+    /// and place are dropped: nothing here reads them).</summary>
     public sealed class ProductKindMetadata
     {
         public string DisplayName { get; internal set; }
-        public Color Color { get; internal set; }
         public Sprite Icon { get; internal set; }
-        public int SortOrder { get; internal set; }
         public bool ShowInProductManager { get; internal set; }
     }
 
@@ -137,9 +135,9 @@ namespace S1API.Products
         private readonly ProductKindMetadata _m = new ProductKindMetadata();
         public ProductKindMetadataBuilder(ProductKind kind) { _kind = kind; }
         public ProductKindMetadataBuilder WithDisplayName(string name) { _m.DisplayName = name; return this; }
-        public ProductKindMetadataBuilder WithColor(Color color) { _m.Color = color; return this; }
+        public ProductKindMetadataBuilder WithColor(Color color) { return this; }
         public ProductKindMetadataBuilder WithIcon(Sprite icon) { _m.Icon = icon; return this; }
-        public ProductKindMetadataBuilder WithSortOrder(int order) { _m.SortOrder = order; return this; }
+        public ProductKindMetadataBuilder WithSortOrder(int order) { return this; }
         public ProductKindMetadataBuilder WithProductManagerVisibility(bool visible) { _m.ShowInProductManager = visible; return this; }
 
         /// <summary>Registers the kind's Product Manager section.</summary>
@@ -193,15 +191,10 @@ namespace S1API.Products
         public CustomProductDefinitionBuilder WithDescription(string description) { _d.Description = description; return this; }
         public CustomProductDefinitionBuilder WithProductPrice(float price) { _d.Price = price; return this; }
         public CustomProductDefinitionBuilder WithLegalStatus(LegalStatus status) { _d.LegalStatus = (Il2CppScheduleOne.Core.Items.Framework.ELegalStatus)(int)status; return this; }
-        public CustomProductDefinitionBuilder WithBaseAddictiveness(float addictiveness) { _d.Addictiveness = addictiveness; return this; }
+        public CustomProductDefinitionBuilder WithBaseAddictiveness(float addictiveness) { return this; }
         public CustomProductDefinitionBuilder WithDefaultQuality(Quality quality) { _d.DefaultQuality = (Il2CppScheduleOne.ItemFramework.EQuality)(int)quality; return this; }
 
-        public CustomProductDefinitionBuilder WithProperties(params PropertyBase[] properties)
-        {
-            _d.Properties.Clear();
-            foreach (var p in properties ?? new PropertyBase[0]) if (p != null) _d.Properties.Add(p.Name);
-            return this;
-        }
+        public CustomProductDefinitionBuilder WithProperties(params PropertyBase[] properties) { return this; }
 
         public CustomProductDefinitionBuilder WithValidPackaging(PackagingDefinition[] packagings)
         {
@@ -232,7 +225,7 @@ namespace S1API.Products
                     if (string.Equals(pm.AllProducts[i]?.ID, _d.ID, StringComparison.OrdinalIgnoreCase)) pm.AllProducts.RemoveAt(i);
                 pm.AllProducts.Add(_d);
             }
-            var made = new CustomProductDefinition(_d, _kind);
+            var made = new CustomProductDefinition(_d);
             if (_kind != null) { _kind.Products.RemoveAll(p => p.ID == _d.ID); _kind.Products.Add(made); }
             return made;
         }
@@ -255,7 +248,7 @@ namespace S1API.Products
         internal Func<GameObject> LooseVisual;
         internal ProductPresentationTransform LooseTransform;
         internal ProductPresentationTransform? IconTransform;
-        internal bool ConvexMeshColliders, IconFromLooseVisual;
+        internal bool IconFromLooseVisual;
         internal int IconSize;
         internal float IconLightCompensation = 1f;
     }
@@ -264,7 +257,7 @@ namespace S1API.Products
     {
         private readonly ProductPresentationProfile _p = new ProductPresentationProfile();
         public ProductPresentationProfileBuilder WithLooseVisual(Func<GameObject> visual, ProductPresentationTransform pose) { _p.LooseVisual = visual; _p.LooseTransform = pose; return this; }
-        public ProductPresentationProfileBuilder WithFunctionalProductConvexMeshColliders() { _p.ConvexMeshColliders = true; return this; }
+        public ProductPresentationProfileBuilder WithFunctionalProductConvexMeshColliders() { return this; }
         public ProductPresentationProfileBuilder WithGeneratedIconFromLooseVisual(int size, bool allowLightLimiting, float lightCompensation)
         { _p.IconFromLooseVisual = true; _p.IconSize = size; _p.IconLightCompensation = lightCompensation; return this; }
         public ProductPresentationProfileBuilder WithGeneratedIconTransform(ProductPresentationTransform pose) { _p.IconTransform = pose; return this; }
@@ -299,28 +292,20 @@ namespace S1API.Products
         }
     }
 
-    /// <summary>What a packaging shows of a product inside it: the content visual and where each copy sits.</summary>
-    public sealed class ProductPackagingContentProfile
-    {
-        internal Func<GameObject> Content;
-        internal readonly List<ProductPresentationTransform> Placements = new List<ProductPresentationTransform>();
-    }
+    /// <summary>What a packaging shows of a product inside it: the content visual and where each copy sits (nothing
+    /// here draws it, so the builder and the registry drop what they are given).</summary>
+    public sealed class ProductPackagingContentProfile { }
 
     public sealed class ProductPackagingContentProfileBuilder
     {
         private readonly ProductPackagingContentProfile _p = new ProductPackagingContentProfile();
-        public ProductPackagingContentProfileBuilder WithContent(Func<GameObject> content) { _p.Content = content; return this; }
-        public ProductPackagingContentProfileBuilder AddPlacement(ProductPresentationTransform pose) { _p.Placements.Add(pose); return this; }
+        public ProductPackagingContentProfileBuilder WithContent(Func<GameObject> content) { return this; }
+        public ProductPackagingContentProfileBuilder AddPlacement(ProductPresentationTransform pose) { return this; }
         public ProductPackagingContentProfile Build() => _p;
     }
 
     public static class ProductPackagingContentProfileRegistry
     {
-        private static readonly Dictionary<string, ProductPackagingContentProfile> Profiles = new Dictionary<string, ProductPackagingContentProfile>(StringComparer.OrdinalIgnoreCase);
-
-        public static void Register(string ns, string productId, string packagingId, ProductPackagingContentProfile profile)
-        {
-            if (productId != null && packagingId != null && profile != null) Profiles[productId + "|" + packagingId] = profile;
-        }
+        public static void Register(string ns, string productId, string packagingId, ProductPackagingContentProfile profile) { }
     }
 }

@@ -53,7 +53,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o is not null && !o._dead;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && _dead;
         public override int GetHashCode() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
@@ -142,7 +141,6 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
 
         public static void DestroyImmediate(Object obj)
         {
@@ -195,16 +193,9 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Unity's console log; here it goes to standard error.</summary>
-    public static class Debug
-    {
-        public static void Log(object message) => Console.Error.WriteLine(message);
-    }
-
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type);
     }
 
     public sealed class GameObject : Object
@@ -221,7 +212,6 @@ namespace UnityEngine
         }
 
         public Transform transform => Components.Count > 0 ? Components[0] as Transform : null;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _active;
@@ -232,14 +222,6 @@ namespace UnityEngine
         {
             if (typeof(T) == typeof(RectTransform)) return (T)(Component)MakeRect();
             var c = new T();
-            c.Attach(this);
-            return c;
-        }
-
-        public Component AddComponent(Type type)
-        {
-            if (type == typeof(RectTransform)) return MakeRect();
-            var c = (Component)Activator.CreateInstance(type);
             c.Attach(this);
             return c;
         }
@@ -270,7 +252,6 @@ namespace UnityEngine
             return new Found<T>(r.ToArray());
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var r = new List<T>();
@@ -278,7 +259,6 @@ namespace UnityEngine
             return r.Count > 0 ? r[0] : default;
         }
 
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive)
         {
             var r = new List<T>();
@@ -298,7 +278,6 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = transform; t is not null; t = t.parent)
@@ -331,7 +310,6 @@ namespace UnityEngine
         private GameObject _go;
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
-        public string tag { get => _go?.tag; set { if (_go is not null) _go.tag = value; } }
 
         internal void Attach(GameObject go) { _go = go; go.Components.Add(this); }
         internal void SetGameObject(GameObject go) => _go = go;
@@ -339,11 +317,9 @@ namespace UnityEngine
         public T GetComponent<T>() => _go is null ? default : _go.GetComponent<T>();
         public Il2CppArrayBase<T> GetComponents<T>() => _go?.GetComponents<T>();
         public T GetComponentInChildren<T>() => _go is null ? default : _go.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => _go is null ? default : _go.GetComponentInChildren<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>() => _go?.GetComponentsInChildren<T>(false);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => _go?.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _go is null ? default : _go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => _go is null ? default : _go.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -366,8 +342,7 @@ namespace UnityEngine
         public Vector3 localScale { get => _ls; set => _ls = value; }
         public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root { get { Transform t = this; while (t._parent is not null) t = t._parent; return t; } }
+        public Transform parent { get => _parent; }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 
@@ -387,7 +362,6 @@ namespace UnityEngine
 
         public bool IsChildOf(Transform p) { for (Transform t = this; t is not null; t = t._parent) if (t == p) return true; return false; }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is not null && !p.Alive) p = null;
@@ -416,12 +390,10 @@ namespace UnityEngine
             get => _parent is null ? _lr : _parent.rotation * _lr;
             set => _lr = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent is null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value, Vector3.up); }
+        public Vector3 forward { get => rotation * Vector3.forward; }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -442,18 +414,11 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
             if (relativeTo == Space.Self) _lr = _lr * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) _lr = _lr * q; else rotation = q * rotation;
         }
 
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);

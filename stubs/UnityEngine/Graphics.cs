@@ -25,7 +25,7 @@ namespace UnityEngine
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapMode { set { } }
         internal virtual Color Px(int x, int y) => Color.clear;
     }
 
@@ -33,7 +33,6 @@ namespace UnityEngine
     {
         private byte[] _raw;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -181,7 +180,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
@@ -189,8 +187,7 @@ namespace UnityEngine
             if (texture == null) return null;
             return new Sprite
             {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height)
+                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit
             };
         }
     }
@@ -202,11 +199,7 @@ namespace UnityEngine
         {
             ["Universal Render Pipeline/Lit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Metallic", "_Smoothness", "_EmissionColor", "_EmissionMap" },
             ["Universal Render Pipeline/Simple Lit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Smoothness", "_SpecColor", "_EmissionColor" },
-            ["Universal Render Pipeline/Unlit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex" },
             ["Standard"] = new[] { "_Color", "_MainTex", "_Metallic", "_Glossiness", "_EmissionColor", "_EmissionMap" },
-            ["Unlit/Color"] = new[] { "_Color" },
-            ["Unlit/Texture"] = new[] { "_MainTex" },
-            ["Sprites/Default"] = new[] { "_Color", "_MainTex" },
         };
         private static readonly Dictionary<string, Shader> Made = new Dictionary<string, Shader>();
 
@@ -267,38 +260,32 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
-    /// <summary>Mesh data as plain arrays, one index list per sub-mesh (isReadable is always true here).</summary>
+    /// <summary>Mesh data as plain arrays, one index list per sub-mesh (isReadable is always true here; normals are
+    /// not kept: nothing reads them back).</summary>
     public sealed class Mesh : Object
     {
-        private Vector3[] _v = new Vector3[0], _n = new Vector3[0];
+        private Vector3[] _v = new Vector3[0];
         private Vector2[] _uv = new Vector2[0];
         private List<int[]> _subs = new List<int[]> { new int[0] };
 
         public Mesh() { name = ""; }
 
         public bool isReadable => true;
-        public Rendering.IndexFormat indexFormat { get; set; }
+        public Rendering.IndexFormat indexFormat { set { } }
         public Bounds bounds { get; set; }
         public int subMeshCount
         {
-            get => _subs.Count;
             set { while (_subs.Count < value) _subs.Add(new int[0]); if (value >= 1) _subs.RemoveRange(value, _subs.Count - value); }
         }
         public Il2CppStructArray<Vector3> vertices { get => (Vector3[])_v.Clone(); set => _v = value?.ToArray() ?? new Vector3[0]; }
-        public Il2CppStructArray<Vector3> normals { get => (Vector3[])_n.Clone(); set => _n = value?.ToArray() ?? new Vector3[0]; }
+        public Il2CppStructArray<Vector3> normals { set { } }
         public Il2CppStructArray<Vector2> uv { get => (Vector2[])_uv.Clone(); set => _uv = value?.ToArray() ?? new Vector2[0]; }
-        /// <summary>Every sub-mesh's triangles; setting it leaves one sub-mesh.</summary>
-        public Il2CppStructArray<int> triangles
-        {
-            get { var all = new List<int>(); foreach (int[] t in _subs) all.AddRange(t); return all.ToArray(); }
-            set => _subs = new List<int[]> { value?.ToArray() ?? new int[0] };
-        }
         public void SetTriangles(Il2CppStructArray<int> triangles, int submesh) => _subs[submesh] = triangles?.ToArray() ?? new int[0];
         public Il2CppStructArray<int> GetTriangles(int submesh) => (int[])_subs[submesh].Clone();
 
         protected override void OnCopied()
         {
-            _v = (Vector3[])_v.Clone(); _n = (Vector3[])_n.Clone(); _uv = (Vector2[])_uv.Clone();
+            _v = (Vector3[])_v.Clone(); _uv = (Vector2[])_uv.Clone();
             _subs = _subs.ConvertAll(t => (int[])t.Clone());
         }
 
@@ -310,24 +297,13 @@ namespace UnityEngine
             bounds = b;
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_v.Length];
-            foreach (int[] t in _subs)
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    Vector3 f = Vector3.Cross(_v[t[i + 1]] - _v[t[i]], _v[t[i + 2]] - _v[t[i]]);
-                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _n = n;
-        }
+        public void RecalculateNormals() { }
 
         /// <summary>Appends every part's vertices (moved by its matrix when useMatrices) into this mesh: one
         /// sub-mesh in all when mergeSubMeshes, else one per part.</summary>
         public void CombineMeshes(Il2CppStructArray<CombineInstance> combine, bool mergeSubMeshes, bool useMatrices)
         {
-            var v = new List<Vector3>(); var n = new List<Vector3>(); var uv = new List<Vector2>(); var subs = new List<int[]>();
+            var v = new List<Vector3>(); var uv = new List<Vector2>(); var subs = new List<int[]>();
             foreach (CombineInstance ci in combine)
             {
                 Mesh m = ci.mesh;
@@ -335,9 +311,8 @@ namespace UnityEngine
                 int at = v.Count;
                 Matrix4x4 mx = useMatrices ? ci.transform : Matrix4x4.identity;
                 foreach (Vector3 p in m._v) v.Add(mx.MultiplyPoint3x4(p));
-                for (int i = 0; i < m._v.Length; i++) n.Add(i < m._n.Length ? mx.MultiplyVector(m._n[i]).normalized : Vector3.zero);
                 for (int i = 0; i < m._v.Length; i++) uv.Add(i < m._uv.Length ? m._uv[i] : Vector2.zero);
-                int[] src = m._subs[Mathf.Clamp(ci.subMeshIndex, 0, m._subs.Count - 1)];
+                int[] src = m._subs[0];
                 subs.Add(Array.ConvertAll(src, i => at + i));
             }
             if (mergeSubMeshes || subs.Count == 0)
@@ -346,19 +321,18 @@ namespace UnityEngine
                 foreach (int[] t in subs) all.AddRange(t);
                 subs = new List<int[]> { all.ToArray() };
             }
-            _v = v.ToArray(); _n = n.ToArray(); _uv = uv.ToArray(); _subs = subs;
+            _v = v.ToArray(); _uv = uv.ToArray(); _subs = subs;
             RecalculateBounds();
         }
 
         /// <summary>Unity's built-in shapes: a unit cube, or a cylinder 2 tall and 1 wide.</summary>
         internal static Mesh Primitive(PrimitiveType type)
         {
-            var v = new List<Vector3>(); var n = new List<Vector3>(); var uv = new List<Vector2>(); var t = new List<int>();
-            void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 normal)
+            var v = new List<Vector3>(); var uv = new List<Vector2>(); var t = new List<int>();
+            void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d)
             {
                 int s = v.Count;
                 v.AddRange(new[] { a, b, c, d });
-                n.AddRange(new[] { normal, normal, normal, normal });
                 uv.AddRange(new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) });
                 t.AddRange(new[] { s, s + 2, s + 1, s, s + 3, s + 2 });
             }
@@ -370,9 +344,9 @@ namespace UnityEngine
                     float a0 = i * 2f * Mathf.PI / seg, a1 = (i + 1) * 2f * Mathf.PI / seg;
                     var p0 = new Vector3(Mathf.Cos(a0) * 0.5f, 0f, Mathf.Sin(a0) * 0.5f);
                     var p1 = new Vector3(Mathf.Cos(a1) * 0.5f, 0f, Mathf.Sin(a1) * 0.5f);
-                    Quad(p0 + Vector3.down, p1 + Vector3.down, p1 + Vector3.up, p0 + Vector3.up, (p0 + p1).normalized);
-                    Quad(Vector3.up, p0 + Vector3.up, p1 + Vector3.up, Vector3.up, Vector3.up);
-                    Quad(Vector3.down, p1 + Vector3.down, p0 + Vector3.down, Vector3.down, Vector3.down);
+                    Quad(p0 + Vector3.down, p1 + Vector3.down, p1 + Vector3.up, p0 + Vector3.up);
+                    Quad(Vector3.up, p0 + Vector3.up, p1 + Vector3.up, Vector3.up);
+                    Quad(Vector3.down, p1 + Vector3.down, p0 + Vector3.down, Vector3.down);
                 }
             }
             else
@@ -381,10 +355,10 @@ namespace UnityEngine
                 {
                     Vector3 u = Mathf.Abs(f.y) > 0.5f ? Vector3.forward : Vector3.up, r = Vector3.Cross(u, f);
                     Vector3 c = f * 0.5f; u *= 0.5f; r *= 0.5f;
-                    Quad(c - r - u, c + r - u, c + r + u, c - r + u, f);
+                    Quad(c - r - u, c + r - u, c + r + u, c - r + u);
                 }
             }
-            var m = new Mesh { name = type.ToString(), _v = v.ToArray(), _n = n.ToArray(), _uv = uv.ToArray(), _subs = new List<int[]> { t.ToArray() } };
+            var m = new Mesh { name = type.ToString(), _v = v.ToArray(), _uv = uv.ToArray(), _subs = new List<int[]> { t.ToArray() } };
             m.RecalculateBounds();
             return m;
         }
@@ -394,7 +368,6 @@ namespace UnityEngine
     public struct CombineInstance
     {
         public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
         public Matrix4x4 transform { get; set; }
     }
 
@@ -417,27 +390,26 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; } }
     public class ParticleSystemRenderer : Renderer { }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
+        public LightType type { set { } }
         public float range { get; set; } = 10f;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
-        public LightShadows shadows { get; set; }
+        public LightShadows shadows { set { } }
     }
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
 
         /// <summary>The first live, enabled, active camera tagged "MainCamera".</summary>
@@ -464,9 +436,9 @@ namespace UnityEngine
 
     public class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public Camera worldCamera { get; set; }
+        public RenderMode renderMode { get; }
+        public float scaleFactor { get; } = 1f;
+        public Camera worldCamera { get; }
     }
 
     public static class RectTransformUtility

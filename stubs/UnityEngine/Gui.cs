@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI in UnityEngine (the engine, not rebuilt here): GUI, GUIStyle, GUISkin,
-// Event. Nothing is drawn: each label or box with text is recorded in GUI.Drawn, and one with no text over a
+// Event. Nothing is drawn: each label with text is recorded in GUI.Drawn, and one with no text over a
 // background texture in GUI.Pictures, which the host clears with GUI.BeginFrame() and reads to print the screen or
 // click a label by its rect.
 using System.Collections.Generic;
@@ -12,11 +12,8 @@ namespace UnityEngine
 
     public class Event
     {
-        public static Event current { get; set; } = new Event();
-        public EventType type { get; set; } = EventType.Repaint;
-        public Vector2 mousePosition { get; set; }
-        public int button { get; set; }
-        public void Use() => type = EventType.Used;
+        public static Event current { get; } = new Event();
+        public EventType type { get; } = EventType.Repaint;
     }
 
     public class GUIStyleState
@@ -51,22 +48,18 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle label { get; } = new GUIStyle { normal = { textColor = new Color(0.9f, 0.9f, 0.9f) } };
-        public GUIStyle box { get; } = new GUIStyle { alignment = TextAnchor.UpperCenter, normal = { textColor = new Color(0.9f, 0.9f, 0.9f) } };
-        public GUIStyle button { get; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, normal = { textColor = new Color(0.9f, 0.9f, 0.9f) } };
     }
 
     public static class GUI
     {
-        /// <summary>The text drawn this frame, in drawing order (labels and boxes with text).</summary>
+        /// <summary>The text drawn this frame, in drawing order (labels with text).</summary>
         public static readonly List<(Rect rect, string text)> Drawn = new List<(Rect rect, string text)>();
 
         /// <summary>The pictures drawn this frame (no text, a background texture) and the GUI colour of each.</summary>
         public static readonly List<(Rect rect, Texture2D texture, Color color)> Pictures = new List<(Rect rect, Texture2D texture, Color color)>();
 
         public static Color color { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
-        public static GUISkin skin { get; set; } = new GUISkin();
+        public static GUISkin skin { get; } = new GUISkin();
 
         /// <summary>Host side: clears what the last frame drew, before the mod's OnGUI runs.</summary>
         public static void BeginFrame() { Drawn.Clear(); Pictures.Clear(); }
@@ -77,10 +70,6 @@ namespace UnityEngine
             else if (style?.normal.background != null) Pictures.Add((r, style.normal.background, color));
         }
 
-        public static void Label(Rect position, string text) => Record(position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Record(position, text, style);
-        public static void Box(Rect position, string text) => Record(position, text);
-        public static void Box(Rect position, string text, GUIStyle style) => Record(position, text, style);
-        public static void DrawTexture(Rect position, Texture image) { }
     }
 }

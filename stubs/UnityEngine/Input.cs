@@ -1,6 +1,5 @@
 // Stand-in for Unity's UnityEngine input, time and screen statics and UnityEngine.InputSystem's Mouse (the engine,
-// not rebuilt here): plain state the host sets each frame (SetKey, SetMouseButton, SetMousePosition, NextFrame,
-// Time.SetFrame, Screen.width/height).
+// not rebuilt here): plain state the host sets each frame (SetKey, SetMousePosition, NextFrame, Time.SetFrame).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -26,28 +25,26 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; private set; }
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
 
         // Host side.
-        /// <summary>Presses or releases a key; a change shows in GetKeyDown/GetKeyUp until NextFrame.</summary>
+        /// <summary>Presses or releases a key; a press shows in GetKeyDown until NextFrame.</summary>
         public static void SetKey(KeyCode key, bool down)
         {
             if (down && Held.Add(key)) Down.Add(key);
-            else if (!down && Held.Remove(key)) Up.Add(key);
+            else if (!down) Held.Remove(key);
         }
-        public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         /// <summary>Pixels from the bottom-left of the screen, as in Unity.</summary>
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
-        /// <summary>Ends the frame's "down"/"up" edges.</summary>
-        public static void NextFrame() { Down.Clear(); Up.Clear(); }
+        /// <summary>Ends the frame's "down" edges.</summary>
+        public static void NextFrame() { Down.Clear(); }
     }
 
     public static class Time
@@ -57,25 +54,22 @@ namespace UnityEngine
         public static float time => (float)_time;
         public static float unscaledTime => (float)_unscaledTime;
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         /// <summary>Host side: starts a new frame that lasts dt seconds.</summary>
         public static void SetFrame(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt;
             _unscaledTime += dt;
-            deltaTime = dt * timeScale;
-            _time += (double)dt * timeScale;
+            deltaTime = dt;
+            _time += dt;
         }
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 }
 
@@ -89,7 +83,6 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; set; }
         public ButtonControl leftButton { get; } = new ButtonControl(0);
         public ButtonControl rightButton { get; } = new ButtonControl(1);
-        public ButtonControl middleButton { get; } = new ButtonControl(2);
         public Vector2Control position { get; } = new Vector2Control();
     }
 }

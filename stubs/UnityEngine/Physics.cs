@@ -1,14 +1,10 @@
 // Stand-in for Unity's UnityEngine physics queries (the engine, not rebuilt here): colliders as data and
-// Physics.Raycast against the enabled box colliders of active objects. No simulation.
+// Physics.Raycast against the box colliders of active objects. No simulation.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-    }
+    public class Collider : Component { }
 
     public class BoxCollider : Collider
     {
@@ -18,23 +14,21 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { set { } }
     }
 
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider?.transform;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
 
-        /// <summary>The nearest enabled BoxCollider of an active object along the ray (boxes may be rotated and scaled).</summary>
+        /// <summary>The nearest BoxCollider of an active object along the ray (boxes may be rotated and scaled).</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -46,8 +40,7 @@ namespace UnityEngine
             foreach (BoxCollider box in Object.All<BoxCollider>())
             {
                 GameObject go = box.gameObject;
-                if (!box.enabled || go is null || !go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
-                if (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
+                if (go is null || !go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
                 Matrix4x4 w2l = box.transform.worldToLocalMatrix;
                 Vector3 o = w2l.MultiplyPoint3x4(origin) - box.center, d = w2l.MultiplyVector(dir);
                 Vector3 half = box.size * 0.5f;
@@ -69,12 +62,9 @@ namespace UnityEngine
                 if (miss || axis < 0 || tin > best) continue;
                 best = tin;
                 hit = true;
-                Vector3 n = axis == 0 ? Vector3.right : axis == 1 ? Vector3.up : Vector3.forward;
-                float dd = axis == 0 ? d.x : axis == 1 ? d.y : d.z;
                 hitInfo = new RaycastHit
                 {
-                    collider = box, point = origin + dir * tin, distance = tin,
-                    normal = box.transform.TransformDirection(dd > 0f ? -n : n).normalized
+                    collider = box, point = origin + dir * tin, distance = tin
                 };
             }
             return hit;

@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine.UI, UnityEngine.AI and UnityEngine.Rendering (the engine's UI, navigation and
-// rendering modules, not rebuilt here): components as plain data that keep what is set. No layout, no navmesh.
+// rendering modules, not rebuilt here): components as plain data that keep a setting only where something reads it
+// back. No layout, no navmesh.
 namespace UnityEngine.UI
 {
     public abstract class LayoutGroup : Behaviour
@@ -34,16 +35,16 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : Behaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
+        public FitMode horizontalFit { set { } }
         public FitMode verticalFit { get; set; }
     }
 
     public class LayoutElement : Behaviour
     {
-        public float minHeight { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public bool ignoreLayout { get; set; }
+        public float minHeight { get; } = -1f;
+        public float preferredHeight { get; } = -1f;
+        public float flexibleHeight { get; } = -1f;
+        public bool ignoreLayout { get; }
     }
 
     public static class LayoutRebuilder
@@ -53,7 +54,7 @@ namespace UnityEngine.UI
 
     public abstract class Graphic : Behaviour
     {
-        public Color color { get; set; } = Color.white;
+        public Color color { set { } }
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -64,12 +65,12 @@ namespace UnityEngine.UI
 
     public class Text : Graphic
     {
-        public string text { get; set; } = "";
+        public string text { set { } }
     }
 
     public class Selectable : Behaviour
     {
-        public Graphic targetGraphic { get; set; }
+        public Graphic targetGraphic { set { } }
     }
 
     public class Button : Selectable { }
@@ -77,10 +78,8 @@ namespace UnityEngine.UI
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        public RectTransform handleRect { get; set; }
-        public Direction direction { get; set; }
-        public float value { get; set; }
-        public float size { get; set; } = 0.2f;
+        public RectTransform handleRect { set { } }
+        public Direction direction { set { } }
     }
 
     public class ScrollRect : Behaviour
@@ -89,15 +88,15 @@ namespace UnityEngine.UI
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
+        public bool horizontal { set { } }
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
+        public MovementType movementType { set { } }
+        public bool inertia { set { } }
+        public float decelerationRate { set { } }
         public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float verticalNormalizedPosition { get; set; }
+        public Scrollbar verticalScrollbar { set { } }
+        public ScrollbarVisibility verticalScrollbarVisibility { set { } }
+        public float verticalNormalizedPosition { set { } }
         public void StopMovement() { }
     }
 }
@@ -108,10 +107,10 @@ namespace UnityEngine.AI
 
     public class NavMeshObstacle : Behaviour
     {
-        public NavMeshObstacleShape shape { get; set; }
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public bool carving { get; set; }
+        public NavMeshObstacleShape shape { set { } }
+        public Vector3 center { set { } }
+        public Vector3 size { set { } }
+        public bool carving { set { } }
     }
 }
 
