@@ -33,6 +33,7 @@ namespace SupernovaMod.Tests
             {
                 Assert.NotNull(ZenroLix.Catalog.Get(id));
                 Assert.True(Lab.Shows(Registry.GetItem(id).Icon));
+                Assert.Equal(256, Registry.GetItem(id).Icon.texture.width);   // drawn from its model, not the plain square
             }
             Assert.Equal(2400f, Registry.GetItem("nv_reactor").BasePurchasePrice);
             var owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(Customer), "OfferContract")).Owners;
@@ -61,7 +62,7 @@ namespace SupernovaMod.Tests
             L.Run("set TimeMultiplier 0.5", "set WorkersWalk false");
             Assert.Equal(30f, LabStations.Minutes(Def.Station("nv_reactor").Recipes[0]));
             var st = L.Place("nv_reactor");
-            Vector3 stands = World.Worker.transform.position;
+            Vector3 stands = World.Worker.transform.position = new Vector3(2f, 0f, -3f);
             L.Run("key E", "frames 2", "click Worker: none", "key Escape");
             var supply = LabWorkers.Find(LabWorkers.Shelves(st), st.Job.Supply).S;
             supply.InsertItem(Registry.GetItem("ogkush").GetDefaultInstance(2));
@@ -107,18 +108,24 @@ namespace SupernovaMod.Tests
             L.G.Frame();
             Assert.Contains(c, Customer.Locals);
 
+            // Nobody known yet: Margot's map marker is hidden and her contact card dark.
+            var margot = L.Game(LabNpcs.Customers.First(c => c.ID == "nv_margot"));
+            foreach (var n in LabNpcs.Customers) L.Game(n).RelationData.Unlocked = false;
+            L.Run("frames 200");
+            var marker = margot.GetComponent<Customer>()._potentialCustomerPoI_k__BackingField;
+            var card = Object.FindObjectsOfType<RelationCircle>(true).Single(rc => rc.AssignedNPC == margot);
+            Assert.False(marker.enabled);
+            Assert.True(card.Blackout);
+
             ElleFen.FortifyApi.SetData("Hello_nv_quentin", null);
             int before = quentin.MSGConversation.Messages.Count(m => m.StartsWith("Quentin Ashby."));
             L.Run("unlock Quentin", "frames 300");
             Assert.Equal(before + 1, quentin.MSGConversation.Messages.Count(m => m.StartsWith("Quentin Ashby.")));
             L.Run("frames 300");
             Assert.Equal(before + 1, quentin.MSGConversation.Messages.Count(m => m.StartsWith("Quentin Ashby.")));
-            // Someone Quentin knows, not yet a customer: their map marker shows, and their contact card lights up.
-            var margot = L.Game(LabNpcs.Customers.First(c => c.ID == "nv_margot"));
-            margot.RelationData.Unlocked = false;
-            L.Run("frames 200");
-            Assert.True(margot.GetComponent<Customer>()._potentialCustomerPoI_k__BackingField.enabled);
-            Assert.False(Object.FindObjectsOfType<RelationCircle>(true).Single(rc => rc.AssignedNPC == margot).Blackout);
+            // Margot knows Quentin, and isn't a customer yet: her map marker shows, and her contact card lights up.
+            Assert.True(marker.enabled);
+            Assert.False(card.Blackout);
         }
 
         [Fact]
@@ -153,6 +160,7 @@ namespace SupernovaMod.Tests
             Assert.Equal("Stellar", kind.DisplayName);
             Assert.NotNull(kind.Icon);
             Assert.True(Lab.Shows(Registry.GetItem(nova.Id).Icon));
+            Assert.NotSame(Registry.GetItem("ogkush").Icon, Registry.GetItem(nova.Id).Icon);
 
             // An earlier version's listing of the base product is taken off, once per save.
             ProductManager.Instance.SetProductListed(red.Id, true);
@@ -194,6 +202,9 @@ namespace SupernovaMod.Tests
             }
             finally { prod.Icon = was; }
             Assert.Contains("Order list: 6 rows, so the list scrolls.", L.Run("phone shop"));
+            var rows = PlayerSingleton<Il2CppScheduleOne.UI.Phone.PhoneShopInterface>.Instance.EntryContainer;
+            Assert.Equal(6, rows.childCount);
+            Assert.True(rows.parent.GetComponent<UnityEngine.UI.ScrollRect>().vertical);
         }
 
         [Fact]
@@ -273,7 +284,9 @@ namespace SupernovaMod.Tests
             L.Run("click Take everything");
             Assert.Empty(st.Tray);
             Assert.Equal(2, L.Count(Def.Product("red-giant").Id));
-            L.Run("key Escape", "frames 5");
+            L.Run("give ogkush 4", "give nv_hydrogen 2", "frames 2", "click Load all I can (2)");
+            Assert.Equal(2, st.Queue.Count);
+            L.Run("key E", "frames 5");
             Assert.False(LabScreen.Open);
         }
 
@@ -289,11 +302,16 @@ namespace SupernovaMod.Tests
             Assert.True(st.Busy.activeSelf);
             Assert.Same(st.LampOn, st.Lamp.sharedMaterial);
             Assert.All(st.TrayParts, t => Assert.False(t.gameObject.activeSelf));
+            var ring = LabModels.Find(st.P.Go.transform, "Ring");
+            Quaternion turned = ring.localRotation;
+            L.Run("frames 10");
+            Assert.NotEqual(turned, ring.localRotation);
             string log = L.Run("minutes 31");
             Assert.Contains("[notice] Supernova: The Stellar Reactor is done: 2 ready to take.", log);
             Assert.Equal(0, S1API.GameTime.TimeManager.CurrentTime / 100);
             Assert.False(st.Busy.activeSelf);
             Assert.NotSame(st.LampOn, st.Lamp.sharedMaterial);
+            Assert.Equal(Quaternion.identity, ring.localRotation);
             Assert.All(st.TrayParts, t => Assert.True(t.gameObject.activeSelf));
             Assert.Equal(2, st.ReadyCount);
         }
@@ -328,15 +346,29 @@ namespace SupernovaMod.Tests
             Color glow = core.GetColor("_EmissionColor");
             L.Run("frames 20");
             Assert.NotEqual(glow, core.GetColor("_EmissionColor"));
+            // Sparks when a batch comes out ready nearby, and over a customer given one nearby.
+            int Sparks() => Object.FindObjectsOfType<Transform>().Where(t => t.name == "nv_Sparks").Sum(t => t.childCount);
+            L.Run("give ogkush 2", "give nv_hydrogen 1", "set TimeMultiplier 0.05");
+            LabStations.Load(st, 0, 1);
+            while (st.Queue.Count > 0) L.G.Frame();
+            L.Run("frames 40");
+            Assert.NotEqual(0, Sparks());
+            L.Run("frames 200");
+            Assert.Equal(0, Sparks());
             string nova = Def.Product("supernova").Id, hole = Def.Product("black-hole").Id;
-            L.Run("give " + nova + " 3", "give " + hole + " 1");
-            Assert.Contains("starstruck for a while (dose 1)", L.Run("consume " + nova));
+            L.Game(LabNpcs.Customers.First(c => c.ID == "nv_damon")).transform.position = new Vector3(0f, 0f, 4f);
+            L.Run("give " + nova + " 4", "give " + hole + " 1", "sample Damon " + nova);
+            Assert.NotEqual(0, Sparks());
+            Assert.Contains("starstruck for a while (dose 1)", L.Run("consume " + nova, "frames 30"));
+            bool Glow() => GUI.Pictures.Any(p => p.rect.width == Screen.width && p.rect.height == Screen.height);
+            Assert.True(Glow());
             Assert.Contains("starstruck for a while (dose 2)", L.Run("consume " + nova));
             Assert.Contains("the stars fall into a black hole", L.Run("consume " + hole));
             Assert.Contains("the stars fade.", L.Run("minutes 101"));
             Assert.False(Starstruck.Active);
-            L.Run("set Starstruck false", "consume " + nova);
+            L.Run("set Starstruck false", "consume " + nova, "frames 30");
             Assert.False(Starstruck.Active);
+            Assert.False(Glow());
         }
 
         [Fact]
@@ -345,13 +377,16 @@ namespace SupernovaMod.Tests
             string log = L.Run("set DevKeys true", "hold LeftControl", "key N", "release LeftControl");
             Assert.Contains("Dev: 2 Supernova stations placed.", log);
             Assert.Contains("Dev: Supernova supplies.", log);
+            Assert.Contains("Drop Rail Yard [Docks] (100,0,-260) 'under the rail yard's loading ramp'", log);
             Assert.Equal(2, LabStations.All.Count);
             Assert.Equal(2, L.Count("nv_hydrogen"));
             L.Run("hold LeftControl", "key N", "release LeftControl");
             Assert.True(LabScreen.Open);
             L.Run("click Dev: give all");
             Assert.Equal(7, L.Count("nv_hydrogen"));
-            Assert.Contains("Dev stash test (Supernova): passed.", L.Run("key Escape", "minutes 31"));
+            log = L.Run("key Escape", "minutes 31");
+            Assert.Contains("Dev stash test (Supernova): passed.", log);
+            Assert.Contains("Supernova: customers on the map and in Contacts:", log);
         }
     }
 }
