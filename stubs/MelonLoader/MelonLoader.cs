@@ -144,14 +144,19 @@ namespace MelonLoader
             catch (Exception) { return false; }
         }
 
-        /// <summary>An entry's text in the user's file, UserData/MelonPreferences.cfg under the folder the game is
-        /// started in: "[Category]" lines, then "Entry = value" lines, strings in double quotes. Null when absent.</summary>
-        internal static string FromFile(string category, string entry)
+        // The user's file, UserData/MelonPreferences.cfg under the folder the game is started in, read once.
+        private static readonly Lazy<string[]> FileLines = new Lazy<string[]>(() =>
         {
             string path = Path.Combine(Environment.CurrentDirectory, "UserData", "MelonPreferences.cfg");
-            if (!File.Exists(path)) return null;
+            return File.Exists(path) ? File.ReadAllLines(path) : Array.Empty<string>();
+        });
+
+        /// <summary>An entry's text in the user's file: "[Category]" lines, then "Entry = value" lines, strings in
+        /// double quotes. Null when absent.</summary>
+        internal static string FromFile(string category, string entry)
+        {
             string at = null;
-            foreach (string line in File.ReadAllLines(path))
+            foreach (string line in FileLines.Value)
             {
                 string l = line.Trim();
                 int eq = l.IndexOf('=');

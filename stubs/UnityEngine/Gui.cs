@@ -64,7 +64,7 @@ namespace UnityEngine
         /// <summary>Host side: clears what the last frame drew, before the mod's OnGUI runs.</summary>
         public static void BeginFrame() { Drawn.Clear(); Pictures.Clear(); }
 
-        private static void Record(Rect r, string text, GUIStyle style = null)
+        private static void Record(Rect r, string text, GUIStyle style)
         {
             if (!string.IsNullOrEmpty(text)) Drawn.Add((r, text));
             else if (style?.normal.background != null) Pictures.Add((r, style.normal.background, color));
