@@ -1,6 +1,7 @@
 // GltfLoader on a small .glb made here: one triangle under a moved and turned node, with a glowing material.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using SharpGLTF.Schema2;
 using UnityEngine;
@@ -76,6 +77,25 @@ namespace SupernovaMod.Tests
             }
             finally { UnityEngine.Object.Destroy(parent.gameObject); }
             Assert.Throws<FileNotFoundException>(() => GltfLoader.LoadEmbedded("SN_Nothing.glb", null));
+        }
+
+        [Fact]
+        public void Combine_MergesPartsByMaterialAndKeepsWhatSitsUnderAMergedPart()
+        {
+            var root = new GameObject("combine_test").transform;
+            try
+            {
+                UnityEngine.Material steel = Models.Mat("test_steel", Color.gray), glow = Models.Mat("test_glow", new Color(1f, 0f, 0f));
+                var arm = Models.Prim(UnityEngine.PrimitiveType.Cube, root, Vector3.zero, Vector3.one, steel);
+                Models.Prim(UnityEngine.PrimitiveType.Cube, root, Vector3.up, Vector3.one, steel);
+                var knob = Models.Prim(UnityEngine.PrimitiveType.Cube, arm.transform, new Vector3(0f, 0f, 2f), Vector3.one, glow);
+                Models.Combine(root);
+                Assert.True(arm == null);
+                Assert.True(knob != null);
+                Assert.Equal((root, new Vector3(0f, 0f, 2f)), (knob.transform.parent, knob.transform.position));
+                Assert.Equal(new[] { steel, glow }, root.GetComponentsInChildren<MeshRenderer>(true).ToArray().Select(r => r.sharedMaterial));
+            }
+            finally { UnityEngine.Object.Destroy(root.gameObject); }
         }
 
         static Node First(ModelRoot m) { foreach (var n in m.DefaultScene.VisualChildren) return n; return null; }

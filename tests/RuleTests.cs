@@ -156,18 +156,21 @@ namespace SupernovaMod.Tests
         static string Shelf() => string.Join(", ", RackA.ItemSlots.Select(s => s.ItemInstance is ProductItemInstance p
             ? p.ID + "x" + p.Quantity + "q" + (int)p.Quality + p.AppliedPackaging?.ID : s.ItemInstance?.ID + "x" + s.Quantity));
 
-        [Fact]
-        public void Worker_TakesNothingWhenAnInputCantBeCut()
+        [Theory]
+        [InlineData(0)]     // the supernova can't be cut
+        [InlineData(1)]     // its loose grams take the last free slot, so the pulsar can't be cut: the supernova goes back
+        public void Worker_TakesNothingWhenAnInputCantBeCut(int free)
         {
             const int recipe = 1;
             var st = Staffed("nv_well", recipe, false);
-            // Two capsules of supernova on a full rack: opening one leaves 4 loose with nowhere to go.
+            // Two capsules each of supernova and pulsar on a full rack: opening one leaves 4 loose with nowhere to go.
             Shelve(new ProductItemInstance(Product(Nova), 2, EQuality.Premium, LabPack.Def));
-            Shelve(new ProductItemInstance(Product(Def.Product("pulsar").Id), 1, EQuality.Standard, null));
+            Shelve(new ProductItemInstance(Product(Def.Product("pulsar").Id), 2, EQuality.Standard, LabPack.Def));
             Shelve(Registry.GetItem("nv_void").GetDefaultInstance(1));
             Shelve(Registry.GetItem("nv_hydrogen").GetDefaultInstance(2));
             while (RackA.HowManyCanFit(Product("ogkush").GetDefaultInstance(1)) > 0)
                 Shelve(new ProductItemInstance(Product("ogkush"), 20, EQuality.Standard, null));
+            foreach (ItemSlot s in RackA.ItemSlots.Where(s => s.ItemInstance?.ID == "ogkush").Take(free)) s.SetStoredItem(null);
             string before = Shelf();
             Assert.Contains("a worker couldn't take everything for a batch of " + st.Spec.Recipes[recipe].Name, L.Run("frames 130"));
             Assert.Empty(st.Queue);

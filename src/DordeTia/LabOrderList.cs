@@ -66,7 +66,7 @@ namespace DordeTia
                 // position of 1 is the top.
                 if (srAfter != null) { srAfter.StopMovement(); srAfter.verticalNormalizedPosition = 1f; }
                 if (FortifyApi.DevKeys)
-                    Kit.Log?.Msg($"Order list: {holder.childCount} rows, {holder.rect.height:0} tall in {(holder.parent is RectTransform prt ? prt.rect.height : 0):0}, scroll sensitivity {srAfter?.scrollSensitivity ?? 0:0.#}.");
+                    Kit.Log?.Msg($"Order list: {holder.childCount} rows, {holder.rect.height:0} tall in {holder.parent?.TryCast<RectTransform>()?.rect.height ?? 0:0}, scroll sensitivity {srAfter?.scrollSensitivity ?? 0:0.#}.");
                 return;
             }
 

@@ -625,11 +625,19 @@ namespace DordeTia
                 // next.
                 int qsum = 0, qn = 0;
                 bool ok = true;
+                // What the shelf held before this batch, put back if a later input can't be taken.
+                var held = new System.Collections.Generic.List<(ItemSlot, ItemInstance)>();
+                foreach (ItemSlot slot in SlotsOf(s)) held.Add((slot, slot.ItemInstance?.GetCopy(slot.Quantity)));
                 foreach (InputSpec i in r.Inputs)
                 {
                     if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s)) { ok = false; break; }
                 }
-                if (!ok) { Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name); break; }
+                if (!ok)
+                {
+                    foreach ((ItemSlot slot, ItemInstance item) in held) { if (item != null) slot.SetStoredItem(item); else slot.ClearStoredInstance(); }
+                    Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name);
+                    break;
+                }
 
                 // Batch quality is the average of the product inputs, weighted by grams. For
                 // example, 5 g at quality 2 plus 5 g at quality 4 gives 3. With no product inputs

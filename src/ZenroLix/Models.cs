@@ -222,8 +222,13 @@ namespace ZenroLix
                 host.transform.SetParent(root, false);
                 host.AddComponent<MeshFilter>().sharedMesh = mesh;
                 host.AddComponent<MeshRenderer>().sharedMaterial = mats[kv.Key];
-                // The whole GameObject of each merged part goes, with anything parented under it.
-                foreach (var mf in kv.Value) UnityEngine.Object.DestroyImmediate(mf.gameObject);
+                // The whole GameObject of each merged part goes; anything parented under it moves up
+                // to the part's parent first, so parts of other groups aren't lost with it.
+                foreach (var mf in kv.Value)
+                {
+                    for (int c = mf.transform.childCount - 1; c >= 0; c--) mf.transform.GetChild(c).SetParent(mf.transform.parent, true);
+                    UnityEngine.Object.DestroyImmediate(mf.gameObject);
+                }
             }
         }
 

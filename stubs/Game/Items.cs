@@ -65,6 +65,7 @@ namespace Il2CppScheduleOne.ItemFramework
         public int Quantity => ItemInstance != null ? ItemInstance.Quantity : 0;
 
         public void SetStoredItem(ItemInstance instance) { ItemInstance = instance; }
+        public void ClearStoredInstance() { ItemInstance = null; }
 
         public void ChangeQuantity(int change, bool _internal = false)
         {
