@@ -5,7 +5,7 @@ using UnityEngine;
 using GltfMaterial = SharpGLTF.Schema2.Material;
 using GltfMesh = SharpGLTF.Schema2.Mesh;
 using GltfNode = SharpGLTF.Schema2.Node;
-using IxMode = UnityEngine.Rendering.IndexFormat;
+using UnityEngine.Rendering;
 using Vector3N = System.Numerics.Vector3;
 using Vector4N = System.Numerics.Vector4;
 
@@ -83,7 +83,7 @@ namespace ZenroLix
             if (tris.Count == 0) return;
             var mesh = new Mesh { name = string.IsNullOrEmpty(m.Name) ? go.name : m.Name };
             // 16-bit indices stop at 65535 vertices.
-            if (verts.Count > 65535) mesh.indexFormat = IxMode.UInt32;
+            if (verts.Count > 65535) mesh.indexFormat = IndexFormat.UInt32;
             mesh.vertices = verts.ToArray();
             mesh.normals = norms.ToArray();
             mesh.uv = uvs.ToArray();

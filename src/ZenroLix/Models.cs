@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
-using HideMode = UnityEngine.HideFlags;
-using IxMode = UnityEngine.Rendering.IndexFormat;
+using UnityEngine.Rendering;
 
 namespace ZenroLix
 {
@@ -44,9 +43,9 @@ namespace ZenroLix
             tex.Apply();
             // DontUnloadUnusedAsset keeps the texture and sprite alive through unused-asset
             // unloading.
-            tex.hideFlags = HideMode.DontUnloadUnusedAsset;
+            tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
             var s = Sprite.Create(tex, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-            s.hideFlags = HideMode.DontUnloadUnusedAsset;
+            s.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return s;
         }
 
@@ -103,7 +102,7 @@ namespace ZenroLix
                 if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", emission.Value);
                 mat.globalIlluminationFlags = MaterialGlobalIlluminationFlags.RealtimeEmissive;
             }
-            mat.hideFlags = HideMode.DontUnloadUnusedAsset;
+            mat.hideFlags = HideFlags.DontUnloadUnusedAsset;
             Mats[key] = mat;
             return mat;
         }
@@ -214,10 +213,10 @@ namespace ZenroLix
                 for (int i = 0; i < kv.Value.Count; i++)
                     combines[i] = new CombineInstance { mesh = kv.Value[i].sharedMesh, transform = worldToRoot * kv.Value[i].transform.localToWorldMatrix };
                 // 32-bit indices let the merged mesh go past 65535 vertices.
-                var mesh = new Mesh { name = "HTF_Combined", indexFormat = IxMode.UInt32 };
+                var mesh = new Mesh { name = "HTF_Combined", indexFormat = IndexFormat.UInt32 };
                 mesh.CombineMeshes(combines, true, true);
                 mesh.RecalculateBounds();
-                mesh.hideFlags = HideMode.DontUnloadUnusedAsset;
+                mesh.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 var host = new GameObject("Combined_" + mats[kv.Key].name);
                 host.transform.SetParent(root, false);
                 host.AddComponent<MeshFilter>().sharedMesh = mesh;
