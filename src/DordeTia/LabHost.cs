@@ -134,14 +134,14 @@ namespace DordeTia
         {
             hint = null;
             // Aimed at a station while holding an item, the station is used.
-            RaycastHit sh;
+            RaycastHit aimHit;
             // Stations count only within 3.5 units of the camera.
-            if (Placement.Aim(cam, 3.5f, pl, out sh))
+            if (Placement.Aim(cam, Placement.Reach, pl, out aimHit))
             {
-                var hit = Placement.FindPlaced(sh.collider);
+                var hit = Placement.FindPlaced(aimHit.collider);
                 // Only this mod's stations take the held item. Anything else falls through to the
                 // hint.
-                if (hit != null && Def.Station(hit.Spec.Id) != null && LabStations.TryUse(hit, sh, out hint)) return true;
+                if (hit != null && Def.Station(hit.Spec.Id) != null && LabStations.TryUse(hit, aimHit, out hint)) return true;
             }
             string where = null;
             foreach (var st in Def.Stations) foreach (var r in st.Recipes) foreach (var inp in r.Inputs)

@@ -35,7 +35,7 @@ internal static class LabInv {
 
     public static string ItemName(string id) {
         // The registry's name comes first, then the bench definition's, then the bare id.
-        try { var n = Il2CppScheduleOne.Registry.GetItem(id); if (n != null) return n.Name; } catch { }
+        try { var item = Il2CppScheduleOne.Registry.GetItem(id); if (item != null) return item.Name; } catch { }
         return LabHost.Def.Item(id)?.Name ?? id;
     }
 
@@ -126,9 +126,9 @@ internal static class LabInv {
         if (!i.AnyOfType || LabHost.Def.IsOurs(p.ID)) return false;
         if (p.ID.Contains(":") && !p.ID.StartsWith("eldelio.", StringComparison.OrdinalIgnoreCase)) return false;
         // counted by drug type - the line's own type, else the bench's
-        var def0 = p.Definition?.TryCast<ProductDefinition>();
+        var productDef = p.Definition?.TryCast<ProductDefinition>();
         // A product with no product definition never matches.
-        if (def0 != null) return (int)def0.DrugType == (int)(i.Type ?? LabHost.Def.InputType);
+        if (productDef != null) return (int)productDef.DrugType == (int)(i.Type ?? LabHost.Def.InputType);
         return false;
     }
 
@@ -199,8 +199,8 @@ internal static class LabInv {
         var left = n;
         // what's left over of a bag goes back as loose product of its grade, and each removed
         // bag's packaging goes back as an item
-        var wrapped = new List<(ProductDefinition def, int q, int left)>();
-        var wrapPack = new List<(ItemDefinition pkg, int n)>();
+        var looseBack = new List<(ProductDefinition def, int q, int left)>();
+        var packsBack = new List<(ItemDefinition pkg, int n)>();
         foreach (var s in Slots()) {
             if (left <= 0) break;
             var it = s.ItemInstance;
@@ -221,11 +221,11 @@ internal static class LabInv {
             // Quality is weighted by the units used, not by the units handed back.
             qsum += q * used;
             qn += used;
-            if (units > used && def != null) wrapped.Add((def, q, units - used));
-            if (pkg != null) wrapPack.Add((pkg, remove));
+            if (units > used && def != null) looseBack.Add((def, q, units - used));
+            if (pkg != null) packsBack.Add((pkg, remove));
         }
-        foreach (var w in wrapped) GiveProduct(w.def, w.q, w.left, null);
-        foreach (var w in wrapPack) GiveItem(w.pkg, w.n);
+        foreach (var w in looseBack) GiveProduct(w.def, w.q, w.left, null);
+        foreach (var w in packsBack) GiveItem(w.pkg, w.n);
         // Returns true only once the whole amount has been taken.
         return left <= 0;
     }

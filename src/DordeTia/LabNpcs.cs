@@ -237,8 +237,8 @@ namespace DordeTia
         }
 
         // The game NPCs behind our customers, rebuilt whenever the customer count changes.
-        private static readonly List<Il2CppScheduleOne.NPCs.NPC> _game = new List<Il2CppScheduleOne.NPCs.NPC>();
-        private static int _gameFor = -1;
+        private static readonly List<Il2CppScheduleOne.NPCs.NPC> _gameNpcs = new List<Il2CppScheduleOne.NPCs.NPC>();
+        private static int _gameNpcsFor = -1;
 
         // Clears all state for a new session.
         public static void Reset()
@@ -247,9 +247,9 @@ namespace DordeTia
             Customers.Clear();
             _introAt = -1f;
             _introDone = false;
-            _game.Clear();
+            _gameNpcs.Clear();
             // -1 matches no count, so the next LinkLocals rebuilds the list.
-            _gameFor = -1;
+            _gameNpcsFor = -1;
             Locals.Reset();
             LabMarks.Reset();
         }
@@ -260,18 +260,18 @@ namespace DordeTia
             // With no customers, neither Locals nor LabMarks is updated.
             if (Customers.Count == 0) return;
             // Only a change in count rebuilds the list; the same count keeps the earlier NPCs.
-            if (_gameFor != Customers.Count)
+            if (_gameNpcsFor != Customers.Count)
             {
-                _gameFor = Customers.Count;
-                _game.Clear();
+                _gameNpcsFor = Customers.Count;
+                _gameNpcs.Clear();
                 foreach (LabCustomerNpc c in Customers)
                 {
                     Il2CppScheduleOne.NPCs.NPC game = c?.gameObject != null ? c.gameObject.GetComponent<Il2CppScheduleOne.NPCs.NPC>() : null;
-                    if (game != null) _game.Add(game);
+                    if (game != null) _gameNpcs.Add(game);
                 }
             }
-            Locals.Keep(_game, LabHost.Def.Title);
-            LabMarks.Update(_game);
+            Locals.Keep(_gameNpcs, LabHost.Def.Title);
+            LabMarks.Update(_gameNpcs);
         }
 
         // Every 2 s (unscaled), host only, until done: unlock the supplier, send the

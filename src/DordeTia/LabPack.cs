@@ -144,8 +144,8 @@ namespace DordeTia
             {
                 // This is looked up by name through reflection. If the type or method isn't found,
                 // nothing is invoked. A throw is only logged, and Def is still set below.
-                System.Type rr = typeof(global::S1API.Items.Storable.ItemCreator).Assembly.GetType("S1API.Internal.Items.RuntimeItemDefinitionRegistry");
-                rr?.GetMethod("Retain", BindingFlags.Static | BindingFlags.NonPublic)
+                System.Type registryType = typeof(global::S1API.Items.Storable.ItemCreator).Assembly.GetType("S1API.Internal.Items.RuntimeItemDefinitionRegistry");
+                registryType?.GetMethod("Retain", BindingFlags.Static | BindingFlags.NonPublic)
                     ?.Invoke(null, new object[] { def.ID, def });
             }
             catch (Exception e) { Kit.Log?.Warning($"{LabHost.Def.Title}: couldn't pin the {spec.Name} ({e.Message})."); }
@@ -178,12 +178,12 @@ namespace DordeTia
             }
 
             // Scale to the clone's height, then shrink if too wide. For a clone 0.3 high and 0.2
-            // wide and a model 0.6 high and 0.8 wide: sy is 0.5 and can is 0.27. toWide is 0.4, so
+            // wide and a model 0.6 high and 0.8 wide: sy is 0.5 and maxWidth is 0.27. width is 0.4, so
             // sy becomes 0.5 × 0.675 = 0.3375.
             float sy = old.size.y / pb.size.y;
-            float can = Mathf.Max(old.size.x, old.size.z) * 1.35f;        // the widest it may be
-            float toWide = Mathf.Max(pb.size.x, pb.size.z) * sy;
-            if (toWide > can && toWide > 0.0001f) sy *= can / toWide;
+            float maxWidth = Mathf.Max(old.size.x, old.size.z) * 1.35f;        // the widest it may be
+            float width = Mathf.Max(pb.size.x, pb.size.z) * sy;
+            if (width > maxWidth && width > 0.0001f) sy *= maxWidth / width;
 
             visual.transform.localRotation = Quaternion.identity;        // its own way up, not the model's
             visual.transform.localScale = Vector3.one * sy;
@@ -216,8 +216,8 @@ namespace DordeTia
                     own.color = Color.Lerp(old, to, 0.75f);
                     if (own.HasProperty("_BaseColor"))
                     {
-                        Color o2 = own.GetColor("_BaseColor");
-                        own.SetColor("_BaseColor", Color.Lerp(o2, new Color(c.r, c.g, c.b, o2.a), 0.75f));
+                        Color oldBase = own.GetColor("_BaseColor");
+                        own.SetColor("_BaseColor", Color.Lerp(oldBase, new Color(c.r, c.g, c.b, oldBase.a), 0.75f));
                     }
                     own.hideFlags = HideFlags.DontUnloadUnusedAsset;
                     shared[i] = own;

@@ -42,10 +42,10 @@ namespace DordeTia
                 if (pm == null) return;
 
                 // Names from both lists are gathered into one log line.
-                var big = new System.Collections.Generic.List<string>();
-                Fix(pm.entries, big);
-                Fix(pm.favouriteEntries, big);
-                if (big.Count > 0) Kit.Log?.Msg("Product Manager: put the right picture on " + string.Join(", ", big)
+                var names = new System.Collections.Generic.List<string>();
+                Fix(pm.entries, names);
+                Fix(pm.favouriteEntries, names);
+                if (names.Count > 0) Kit.Log?.Msg("Product Manager: put the right picture on " + string.Join(", ", names)
                     + " (drawn after the list was made, so it was showing the product it was made from).");
             }
             catch (Exception e) { if (++_errors > 5) Kit.Log?.Warning(LabHost.Def.Title + ": Product Manager pictures (" + e.Message + ")."); }

@@ -15,7 +15,7 @@ internal static class LabProducts
 {
     public static S1API.Products.ProductKind Kind;
 
-    private static bool _built, _profiles, _metaDone;
+    private static bool _built, _profilesDone, _metaDone;
     private static int _metaTries;
     private static float _nextMeta;
     private static float _tidyAt = -1f;
@@ -59,8 +59,8 @@ internal static class LabProducts
                 // taken.
                 if (g == null || g.ID.Contains(":")) continue;
                 if ((int)g.DrugType != (int)d.Compat) continue;
-                if (S1API.Items.ItemManager.GetDefinition(g.ID) is S1API.Products.ProductDefinition also)
-                { Kit.Log?.Msg(d.Title + ": products borrow from '" + g.ID + "'."); return also; }
+                if (S1API.Items.ItemManager.GetDefinition(g.ID) is S1API.Products.ProductDefinition baseProduct)
+                { Kit.Log?.Msg(d.Title + ": products borrow from '" + g.ID + "'."); return baseProduct; }
             }
         }
         catch { }
@@ -83,9 +83,9 @@ internal static class LabProducts
             }
             var packs = new System.Collections.Generic.List<S1API.Products.PackagingDefinition>();
             var baggie = S1API.Products.ProductPopulator.GetPackaging("baggie");
-            var jarPdef = S1API.Products.ProductPopulator.GetPackaging("jar");
+            var jar = S1API.Products.ProductPopulator.GetPackaging("jar");
             if (baggie != null) packs.Add(baggie);
-            if (jarPdef != null) packs.Add(jarPdef);
+            if (jar != null) packs.Add(jar);
             // put the pack into the game's registry by hand if it isn't there yet, then resolve it through the
             // item manager.
             try
@@ -98,16 +98,16 @@ internal static class LabProducts
             catch { }
             // The pack goes in after baggie and jar, so those two always come first in the
             // packaging list.
-            if (LabPack.Def != null && S1API.Items.ItemManager.GetDefinition(LabPack.Def.ID) is S1API.Products.PackagingDefinition brick) packs.Add(brick);
+            if (LabPack.Def != null && S1API.Items.ItemManager.GetDefinition(LabPack.Def.ID) is S1API.Products.PackagingDefinition labPack) packs.Add(labPack);
             else if (d.Pack != null) Kit.Log?.Warning(d.Title + ": the " + d.Pack.Name + " isn't ready, so products only go in baggies and jars this time.");
 
             foreach (var p in d.Products)
             {
                 try
                 {
-                    // _profiles only flips after the whole loop, so a retry skips re-registering
+                    // _profilesDone only flips after the whole loop, so a retry skips re-registering
                     // even products whose profile failed.
-                    if (!_profiles) Profiles(p);   // once only: "Profile already registered" after a retry
+                    if (!_profilesDone) Profiles(p);   // once only: "Profile already registered" after a retry
                     p.Def = S1API.Products.CustomProductItemCreator.CreateBuilder(p.Id, Kind)
                         .WithName(p.Name)
                         .WithDescription(p.Description ?? "")
@@ -124,7 +124,7 @@ internal static class LabProducts
             }
             // A product that threw above stays without a Def, but the build still counts as done
             // and is not retried.
-            _profiles = true;
+            _profilesDone = true;
             _built = true;
             Kit.Log?.Msg($"{d.Title}: {d.Products.Length} products ready.");
         }
@@ -379,8 +379,8 @@ internal static class LabProducts
                 if (now - _repeatLoggedAt > 120f)
                 {
                     _repeatLoggedAt = now;
-                    string kind = ""; try { kind = info.Products.GetCommaSeperatedString(); } catch { }
-                    Kit.Log?.Warning($"{LabHost.Def.Title}: {npc} asked for another deal ({kind}) {now - at:0} s after the last one; held back (one ask every 10 minutes).");
+                    string asked = ""; try { asked = info.Products.GetCommaSeperatedString(); } catch { }
+                    Kit.Log?.Warning($"{LabHost.Def.Title}: {npc} asked for another deal ({asked}) {now - at:0} s after the last one; held back (one ask every 10 minutes).");
                 }
                 // Returning false skips the game's OfferContract entirely.
                 return false;

@@ -236,8 +236,7 @@ internal static class LabScreen
             }
             else
             {
-                bool can1 = can >= 1;
-                if (Button(404, y, 210, 46, "Load 1 batch", Accent * 0.8f + Color.black * 0.2f, can1, 17, false))
+                if (Button(404, y, 210, 46, "Load 1 batch", Accent * 0.8f + Color.black * 0.2f, can >= 1, 17, false))
                     Loaded(LabStations.Load(st, _sel, 1), rec);
                 if (Button(628, y, 210, 46, "Load 5 batches", Steel, can >= 5, 17, false))
                     Loaded(LabStations.Load(st, _sel, 5), rec);
@@ -269,7 +268,7 @@ internal static class LabScreen
         }
         Label(150, 592, 1040, 22,
             !hasW ? "Give the station to one of your workers: they keep it loaded from a shelf and put what's made on a shelf."
-                : "Keeps up to " + 3 + " batches of " + LabWorkers.RecipeOf(st)?.Name + " loaded from a shelf and puts what's made on a shelf."
+                : "Keeps up to " + LabWorkers.KeepLoaded + " batches of " + LabWorkers.RecipeOf(st)?.Name + " loaded from a shelf and puts what's made on a shelf."
                   + " Click a recipe to change it.", 13, Sub, TextAnchor.MiddleLeft, false);
         if (Button(48, 620, 330, 40, _wLabel, hasW ? Accent * 0.65f + Color.black * 0.35f : Steel, true, 15))
         { Toast(LabWorkers.NextWorker(st, _sel)); _labelsAt = 0; }
@@ -310,10 +309,10 @@ internal static class LabScreen
             var sb = new System.Text.StringBuilder("Ready: ");
             for (int i = 0; i < st.Tray.Count; i++)
             {
-                var er = st.Tray[i]; if (i > 0) sb.Append(", ");
-                sb.Append(er.N).Append(" x ").Append(LabInv.ItemName(er.Id));
+                var ready = st.Tray[i]; if (i > 0) sb.Append(", ");
+                sb.Append(ready.N).Append(" x ").Append(LabInv.ItemName(ready.Id));
                 // A negative Q means the item has no quality to show.
-                if (er.Q >= 0) sb.Append(" (").Append(LabInv.QualityName(er.Q)).Append(')');
+                if (ready.Q >= 0) sb.Append(" (").Append(LabInv.QualityName(ready.Q)).Append(')');
             }
             Label(48, 804, 880, 40, sb.ToString(), 16, Good, TextAnchor.MiddleLeft, true);
             if (Button(940, 802, 252, 46, "Take everything", Accent * 0.8f + Color.black * 0.2f, true, 17, false))

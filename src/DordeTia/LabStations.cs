@@ -201,11 +201,11 @@ namespace DordeTia
       {
         if (CanMake(r) < 1) break;
         //take the inputs first - weighted, so a multi-quantity input counts by how much was weighed
-        int got = 0, total = 0; bool ok = true;
-        foreach (var i in r.Inputs) if (!LabInv.Take(i, i.Qty, ref got, ref total)) { ok = false; break; }
+        int qsum = 0, qn = 0; bool ok = true;
+        foreach (var i in r.Inputs) if (!LabInv.Take(i, i.Qty, ref qsum, ref qn)) { ok = false; break; }
         if (!ok) { if (ZenroLix.Kit.Log != null) ZenroLix.Kit.Log.Warning(LabHost.Def.Title + ": couldn't take everything for a batch of " + r.Name + "."); break; }
         //quality is the average of the weighed inputs, snapped to 0-4
-        int q = total > 0 ? Mathf.Clamp(Mathf.RoundToInt((float)got / total), 0, 4) : r.Quality;
+        int q = qn > 0 ? Mathf.Clamp(Mathf.RoundToInt((float)qsum / qn), 0, 4) : r.Quality;
         st.Recipe = recipe;
         // Adding to a running queue keeps the current batch's timer.
         if (st.Queue.Count == 0 || st.Start < 0) st.Start = Now;   //a batch only starts now if nothing else was running
@@ -223,10 +223,10 @@ namespace DordeTia
       for (int i = 0; i < st.Tray.Count; i++)
       {
         var r = st.Tray[i];
-        int left = LabInv.Give(r.Id, r.Q, r.N);
+        int given = LabInv.Give(r.Id, r.Q, r.N);
         // N goes down by what Give returns. Entries brought to zero are removed below, and the
         // rest keep their remainder.
-        r.N -= left; moved += left;
+        r.N -= given; moved += given;
       }
       st.Tray.RemoveAll(r => r.N <= 0);
       if (moved > 0) { Store(st); Show(st); }

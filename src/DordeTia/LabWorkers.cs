@@ -218,7 +218,7 @@ namespace DordeTia
         {
             if (e == null) return "";
             // The GUID is preferred, then ID. An empty id never matches a job.
-            try { Il2CppSystem.Guid g = e.GUID; return g.ToString(); } catch { }
+            try { return e.GUID.ToString(); } catch { }
             try { return e.ID ?? ""; } catch { }
             return "";
         }
@@ -249,7 +249,7 @@ namespace DordeTia
             if (Bought.Count > 0 && Time.unscaledTime >= _reportAt) Report();
 
             if (Time.unscaledTime < _next) return;
-            _next = Time.unscaledTime + 2f;
+            _next = Time.unscaledTime + Tick;
             // Only the host runs workers. A guest still takes the 2 s gate.
             if (FortifyApi.IsGuest) return;
             foreach (LabStations.Station st in LabStations.All)

@@ -57,15 +57,15 @@ namespace DordeTia
             // A cached copy that Unity has destroyed compares equal to null, so it is rebuilt
             // rather than returned.
             if (Tinted.TryGetValue(key, out var t) && t != null) return t;
-            var n = new Material(m) { name = m.name + "_" + ColorUtility.ToHtmlStringRGB(c) };
-            n.color = c;
-            if (n.HasProperty("_BaseColor")) n.SetColor("_BaseColor", c);
+            var copy = new Material(m) { name = m.name + "_" + ColorUtility.ToHtmlStringRGB(c) };
+            copy.color = c;
+            if (copy.HasProperty("_BaseColor")) copy.SetColor("_BaseColor", c);
             // Emission is the tint times 1.6, e.g. (0.5, 0.2, 0.1) becomes (0.8, 0.32, 0.16).
             // Alpha is scaled too.
-            if (n.HasProperty("_EmissionColor") && n.IsKeywordEnabled("_EMISSION")) n.SetColor("_EmissionColor", c * 1.6f);
-            n.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            Tinted[key] = n;
-            return n;
+            if (copy.HasProperty("_EmissionColor") && copy.IsKeywordEnabled("_EMISSION")) copy.SetColor("_EmissionColor", c * 1.6f);
+            copy.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            Tinted[key] = copy;
+            return copy;
         }
 
         public static void Box(Transform parent, Vector3 centre, Vector3 size)

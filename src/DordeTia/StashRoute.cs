@@ -109,13 +109,13 @@ namespace DordeTia
             object own = table != null && labT != null && table.Contains(labT) ? table[labT] : null;
             var stash = StashProp(own);
             if (own == null || stash == null) { Kit.Log?.Msg("Dev stash test (" + name + "): no supplier setup to test."); return; }
-            string the = stash.GetValue(own) as string;
+            string before = stash.GetValue(own) as string;
             string rerouted = LabHost.Rerouted;
             string moved = _moved;
             // Probed against the drop this setup started on, which can have
             // been moved already.
             string baseline;
-            if (!Original.TryGetValue(labT, out baseline) || string.IsNullOrEmpty(baseline)) baseline = the;
+            if (!Original.TryGetValue(labT, out baseline) || string.IsNullOrEmpty(baseline)) baseline = before;
             Type probeT = typeof(StashRouteProbe);
             try
             {
@@ -145,12 +145,12 @@ namespace DordeTia
                 // Always back to exactly how it was, whether the test ran to
                 // the end or threw halfway.
                 try { table.Remove(probeT); } catch { }
-                try { stash.SetValue(own, the); } catch { }
+                try { stash.SetValue(own, before); } catch { }
                 // Put back too, so the probe's move neither sticks nor suppresses the next real
                 // move message.
                 LabHost.Rerouted = rerouted;
                 _moved = moved;
-                Kit.Log?.Msg($"Dev stash test ({name}): put back; the stash stays {LabNpcs.StashWhere() ?? DeadDrops.NameOf(the)}.");
+                Kit.Log?.Msg($"Dev stash test ({name}): put back; the stash stays {LabNpcs.StashWhere() ?? DeadDrops.NameOf(before)}.");
             }
         }
 

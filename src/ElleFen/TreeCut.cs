@@ -121,7 +121,7 @@ internal static class TreeCut {
                 // store the cleared state as the original.
                 if (Textures.ContainsKey(id)) continue;
                 var raw = tex.GetRawTextureData();
-                var backup = new byte[(int)raw.Length];
+                var backup = new byte[raw.Length];
                 for (var i = 0; i < backup.Length; i++) backup[i] = raw[i];
                 // The count is capped so the loop never reads past the data. For example, 1000
                 // instances in 8000 bytes gives 500 trees.

@@ -267,9 +267,9 @@ internal static class Starstruck
     {
         // Ramps in over 3 s from the start and out over the final 5 s. The two multiply, so a very
         // short run never reaches full strength.
-        float inv = Mathf.Clamp01((now - _start) / 3f);
-        float outv = Mathf.Clamp01((_until - now) / 5f);
-        return inv * outv;
+        float fadeIn = Mathf.Clamp01((now - _start) / 3f);
+        float fadeOut = Mathf.Clamp01((_until - now) / 5f);
+        return fadeIn * fadeOut;
     }
 
     public static void Update()

@@ -169,7 +169,7 @@ namespace SupernovaMod
                 _ready.Clear();
                 return;
             }
-            var now = new Dictionary<IntPtr, int>();
+            var counts = new Dictionary<IntPtr, int>();
             Camera cam = null;
             foreach (var st in DordeTia.LabStations.All)
             {
@@ -177,7 +177,7 @@ namespace SupernovaMod
                 if (go == null) continue;
                 int ready = st.ReadyCount;
                 var id = go.Pointer;
-                now[id] = ready;
+                counts[id] = ready;
                 // A station seen for the first time only sets a baseline. Loading into a full lab
                 // never bursts.
                 if (!_ready.TryGetValue(id, out int was) || ready <= was) continue;
@@ -191,7 +191,7 @@ namespace SupernovaMod
                 Starstruck.Burst(at, KindOf(st), 30, 1.4f);
             }
             // Stations missing from this pass drop out of the baseline.
-            _ready = now;
+            _ready = counts;
         }
 
         private static int KindOf(DordeTia.LabStations.Station st)

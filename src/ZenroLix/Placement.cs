@@ -18,7 +18,7 @@ namespace ZenroLix
     {
         // Pieces are used within this distance of the camera, and the ground is placed on a little
         // further out.
-        private const float Reach = 3.5f;
+        internal const float Reach = 3.5f;
         private const float PlaceReach = 5f;
 
         internal sealed class Placed

@@ -10,7 +10,7 @@ namespace ZenroLix
     internal static class StorageGrid
     {
         private static bool _changed, _btnMoved, _patched;
-        private static GridLayoutGroup.Constraint _was;
+        private static GridLayoutGroup.Constraint _constraintWas;
         private static int _countWas;
         private static Vector2 _btnWas;
 
@@ -46,7 +46,7 @@ namespace ZenroLix
             // Restore then keep the game's values, not ours.
             if (!_changed)
             {
-                _was = grid.constraint;
+                _constraintWas = grid.constraint;
                 _countWas = grid.constraintCount;
                 _changed = true;
             }
@@ -77,7 +77,7 @@ namespace ZenroLix
                 GridLayoutGroup grid = menu != null ? menu.SlotGridLayout : null;
                 if (_changed && grid != null)
                 {
-                    grid.constraint = _was;
+                    grid.constraint = _constraintWas;
                     grid.constraintCount = _countWas;
                 }
                 RectTransform btn = menu != null ? menu.CloseButtonContainer : null;

@@ -47,8 +47,8 @@ namespace ZenroLix
             {
                 try
                 {
-                    var ptr = UnityEngine.InputSystem.Mouse.current;
-                    if (ptr != null) m = ptr.position.ReadValue();
+                    var mouse = UnityEngine.InputSystem.Mouse.current;
+                    if (mouse != null) m = mouse.position.ReadValue();
                 }
                 catch { }
             }
@@ -97,9 +97,9 @@ namespace ZenroLix
             // This keeps Resources.UnloadUnusedAssets from freeing the texture while a cached
             // style still uses it.
             tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            var style2 = new GUIStyle { normal = { background = tex }, border = new RectOffset(0, 0, 0, 0), padding = new RectOffset(0, 0, 0, 0), margin = new RectOffset(0, 0, 0, 0) };
-            Solid[key] = style2;
-            return style2;
+            var solid = new GUIStyle { normal = { background = tex }, border = new RectOffset(0, 0, 0, 0), padding = new RectOffset(0, 0, 0, 0), margin = new RectOffset(0, 0, 0, 0) };
+            Solid[key] = solid;
+            return solid;
         }
 
         public static void Fill(Rect r, Color c)
