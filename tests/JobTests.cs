@@ -1,4 +1,4 @@
-// One test a job (DESIGN.md, "The jobs"), each through the mod as the example starts and drives it.
+// One test for each thing the mod does, each through the mod as the example starts and drives it.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -24,7 +24,7 @@ namespace SupernovaMod.Tests
         public JobTests(Lab lab) : base(lab) { }
 
         [Fact]
-        public void Job01_StartRegistersSettingsItemsAndPatches()
+        public void StartRegistersSettingsItemsAndPatches()
         {
             var cat = MelonPreferences.GetCategory("Supernova");
             foreach (string e in new[] { "PriceMultiplier", "TimeMultiplier", "WorkersWalk", "SupplierStash", "Starstruck" })
@@ -41,7 +41,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job02_SettingsChangeWhatTheirDescriptionsSay()
+        public void SettingsChangeWhatTheirDescriptionsSay()
         {
             // Read from the user's preferences file when the game starts: the stash and the shop's prices.
             string dir = Directory.CreateTempSubdirectory("supernova-prefs").FullName;
@@ -76,7 +76,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job03_SupplierTextsIntroAndStashOncePerSaveAndSellsTheGear()
+        public void SupplierTextsIntroAndStashOncePerSaveAndSellsTheGear()
         {
             var vesper = L.Game(LabNpcs.SupplierNpc);
             Assert.True(vesper.RelationData.Unlocked);
@@ -98,7 +98,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job04_CustomersStayLocalsAndSayHelloOnceUnlocked()
+        public void CustomersStayLocalsAndSayHelloOnceUnlocked()
         {
             Assert.Equal(new[] { "nv_damon", "nv_ines", "nv_margot", "nv_quentin" }, LabNpcs.Customers.Select(c => c.ID).OrderBy(i => i));
             var quentin = L.Game(LabNpcs.Customers.First(c => c.ID == "nv_quentin"));
@@ -129,7 +129,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job05_ProductsAreDiscoveredListedUnlistedAndToldOf()
+        public void ProductsAreDiscoveredListedUnlistedAndToldOf()
         {
             var nova = Def.Product("supernova");
             var red = Def.Product("red-giant");
@@ -176,7 +176,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job06_PackagingIsClonedAndStampsThePackedProductsPicture()
+        public void PackagingIsClonedAndStampsThePackedProductsPicture()
         {
             var cap = Registry.GetItem<PackagingDefinition>("nv_capsule");
             Assert.Equal("Star Capsule", cap.Name);
@@ -208,7 +208,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job06_ProductManagerRowsShowTheirOwnPicture()
+        public void ProductManagerRowsShowTheirOwnPicture()
         {
             L.Run("phone products");
             var row = PlayerSingleton<ProductManagerApp>.Instance.entries[0];
@@ -218,7 +218,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job06_MessageContactCardsAreSetRight()
+        public void MessageContactCardsAreSetRight()
         {
             var damon = L.Game(LabNpcs.Customers.First(c => c.ID == "nv_damon"));
             // Damon's card is gone when he texts hello.
@@ -231,7 +231,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job06_WithNothingListedThePlayerIsToldAfterALoad()
+        public void WithNothingListedThePlayerIsToldAfterALoad()
         {
             var listed = ProductManager.ListedProducts.ToList();
             ProductManager.ListedProducts.Clear();
@@ -240,7 +240,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job07_StationsArePlacedUsedPickedUpAndKeptBySaves()
+        public void StationsArePlacedUsedPickedUpAndKeptBySaves()
         {
             var st = L.Place("nv_well");
             Assert.Contains("Gravity Well: idle    [E] Open    [Hold Right Click] Pick up", L.Screen());
@@ -268,7 +268,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job08_TheScreenLoadsFromPocketsAndHandsOutWhatIsMade()
+        public void TheScreenLoadsFromPocketsAndHandsOutWhatIsMade()
         {
             var st = L.Place("nv_reactor");
             L.Run("key E", "frames 2");
@@ -291,7 +291,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job09_BatchesRunInGameTimeAcrossMidnightAndShowIt()
+        public void BatchesRunInGameTimeAcrossMidnightAndShowIt()
         {
             S1API.GameTime.TimeManager.SetTime(S1API.GameTime.TimeManager.ElapsedDays + 1, 2330);
             var st = L.Place("nv_reactor");
@@ -317,7 +317,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job10_AWorkerKeepsTheStationGoingFromTheShelves()
+        public void AWorkerKeepsTheStationGoingFromTheShelves()
         {
             var st = L.Place("nv_reactor");
             string log = L.Run("key E", "frames 2", "click Worker: none", "key Escape", "frames 5");
@@ -337,7 +337,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job11_StarstruckStacksDosesChangesKindFadesAndTheSettingGatesIt()
+        public void StarstruckStacksDosesChangesKindFadesAndTheSettingGatesIt()
         {
             var st = L.Place("nv_reactor");
             Assert.NotNull(LabModels.Find(st.P.Go.transform, "Plasma").Find("nv_Light"));
@@ -372,7 +372,7 @@ namespace SupernovaMod.Tests
         }
 
         [Fact]
-        public void Job12_DevKeysPlaceGiveAndOpenTheStations()
+        public void DevKeysPlaceGiveAndOpenTheStations()
         {
             string log = L.Run("set DevKeys true", "hold LeftControl", "key N", "release LeftControl");
             Assert.Contains("Dev: 2 Supernova stations placed.", log);

@@ -1,4 +1,4 @@
-// The rules, branches and error paths the jobs rest on, grouped as issue 10 lists them.
+// The rules, branches and error paths the mod's work rests on, grouped by what they guard.
 using System;
 using System.Collections;
 using System.Collections.Generic;
