@@ -36,14 +36,14 @@ namespace SupernovaMod.Tests
             return Out.ToString();
         }
 
-        /// <summary>No screen, no pieces placed, empty pockets and shelves, the settings as shipped, the player back
+        /// <summary>No screen, no pieces placed, a minute later, empty pockets and shelves, the settings as shipped, the player back
         /// at the door looking at the floor in front.</summary>
         public void Fresh()
         {
             LabScreen.Close();
             foreach (KeyCode k in new[] { KeyCode.Mouse1, KeyCode.LeftControl }) Input.SetKey(k, false);
             ZenroLix.Placement.Clear();
-            LabStations.Reset();
+            LabStations.Reset(); LabWorkers.Reset();
             var inv = PlayerSingleton<PlayerInventory>.Instance;
             foreach (ItemSlot s in inv.hotbarSlots) s.SetStoredItem(null);
             inv.equippedSlot = null;
@@ -55,6 +55,7 @@ namespace SupernovaMod.Tests
             LabWorkers.DevOnShift = false;
             World.Worker.OnShift = true;
             S1API.Money.Money.SetOnlineBalance(5000f);
+            Time.SetFrame(60f);   // a minute on, past an earlier test's restock and report windows
             Run("at 0 0 -2", "look 0 0 0.5");
         }
 
