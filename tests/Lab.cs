@@ -36,8 +36,8 @@ namespace SupernovaMod.Tests
             return Out.ToString();
         }
 
-        /// <summary>No screen, no pieces placed, a minute later, empty pockets and shelves, the settings as shipped, the player back
-        /// at the door looking at the floor in front.</summary>
+        /// <summary>No screen, no pieces placed, empty pockets and shelves, the settings as shipped, the player back
+        /// at the door looking at the floor in front, a minute after the test before.</summary>
         public void Fresh()
         {
             LabScreen.Close();
